@@ -666,7 +666,7 @@ namespace CalroNia
             Radio.ArmStateRequested += SetRadioArm;
             // Under SITL this cycles the firmware mode index modulo FirmwareWire.ModePwm.Length,
             // so the last index wraps to 0. Missions keep Angle. Otherwise the built-in controller
-            // switches between Normal and Acrobatic in both the stored and live config, without
+            // switches between Angle and Acro in both the stored and live config, without
             // saving.
             Radio.FlightModeRequested += () =>
             {
@@ -680,7 +680,7 @@ namespace CalroNia
                     UI.Notify(Loc.T("В миссии используется режим Angle."));
                     return;
                 }
-                ControlMode mode = Drone.Config.mode == ControlMode.Normal ? ControlMode.Acrobatic : ControlMode.Normal;
+                ControlMode mode = Drone.Config.mode == ControlMode.Angle ? ControlMode.Acro : ControlMode.Angle;
                 Configuration.mode = mode;
                 Drone.Config.mode = mode;
                 UI.Notify(Loc.T("Режим: ") + mode);

@@ -183,7 +183,7 @@ namespace CalroNia
             // edge is added only in column 5 and the north edge only on the last row, so every
             // shared edge is drawn exactly once.
             var road = site == SiteKind.Village
-                ? DistrictTile.Clay : DistrictTile.Asphalt;
+                ? DistrictTile.Soil : DistrictTile.Asphalt;
             RoadCorner(s, -30f, -30f, road);
             if (col == 5) RoadCorner(s, 30f, -30f, road);
             if (row == lastRow) { RoadCorner(s, -30f, 30f, road); if (col == 5) RoadCorner(s, 30f, 30f, road); }
@@ -429,8 +429,8 @@ namespace CalroNia
             // The 40 m grass square is the same size as the walk inset from Roads. The two 41 m
             // paths cross it and overlap its edge slightly.
             s.surface.Ground(0f, .041f, 0f, 40f, 40f, DistrictTile.Grass);
-            s.surface.Ground(0f, .051f, 0f, 1.9f, 41f, rural ? DistrictTile.Clay : DistrictTile.Walk);
-            s.surface.Ground(0f, .052f, 0f, 41f, 1.9f, rural ? DistrictTile.Clay : DistrictTile.Walk);
+            s.surface.Ground(0f, .051f, 0f, 1.9f, 41f, rural ? DistrictTile.Soil : DistrictTile.Walk);
+            s.surface.Ground(0f, .052f, 0f, 41f, 1.9f, rural ? DistrictTile.Soil : DistrictTile.Walk);
             s.surface.Ground(0f, .054f, 0f, 11f, 11f, DistrictTile.Pavers);
             if (rural)
             {
@@ -468,7 +468,7 @@ namespace CalroNia
                 float x = side * 10.9f;
                 // Steel walls are used when (side + variant) % 3 == 0, which C# can reach with
                 // side = -1 and variant % 3 == 1.
-                var wall = (side + variant) % 3 == 0 ? DistrictTile.SteelBay : DistrictTile.ConcreteBay;
+                var wall = (side + variant) % 3 == 0 ? DistrictTile.ShedBay : DistrictTile.ConcreteBay;
                 // Each shed is a single 6.6 m storey, 15.8 by 31 m, at x = ±10.9, with a gabled
                 // roof and a car parked 17.5 m south.
                 float bottom = Building(s, x, 2f, 15.8f, 31f, 0f, 1, 6.6f, wall, DistrictTile.Slate);
@@ -529,7 +529,7 @@ namespace CalroNia
                 }
                 // The boat lies 13 m beside the pier: to the west in column 3, to the east
                 // otherwise. Column 4 gets the red hull and columns 1 and 3 the green one.
-                Boat(s, x + (col == 3 ? -13f : 13f), 61f, col % 2 == 0 ? DistrictTile.BoatRed : DistrictTile.BoatGreen);
+                Boat(s, x + (col == 3 ? -13f : 13f), 61f, col % 2 == 0 ? DistrictTile.Red : DistrictTile.Teal);
             }
         }
 
@@ -670,7 +670,7 @@ namespace CalroNia
             var data = new DistrictMesh();
             Vector3 lateral = Vector3.Cross(Vector3.up, heading);
             float halfWidth = site == SiteKind.Village ? 4.3f : 7.7f;
-            DistrictTile surface = site == SiteKind.Village ? DistrictTile.Clay : DistrictTile.Asphalt;
+            DistrictTile surface = site == SiteKind.Village ? DistrictTile.Soil : DistrictTile.Asphalt;
             // Forty-eight 2.5 m segments give a 120 m road. Each is cut into four spans across its
             // width, and every vertex is draped separately, so the surface follows the terrain
             // both along and across.
@@ -789,7 +789,7 @@ namespace CalroNia
             s.Solid(new Vector3(x, y + .72f, z + d * .19f), new Vector3(w * .36f, 1.44f, d * .22f), DistrictTile.Concrete, DistrictTile.Slate);
             for (int i = 0; i < 3; i++)
                 s.detail.Box(new Vector3(x + (i - 1) * w / 4.5f, y + .15f, z - d * .22f),
-                    new Vector3(w * .18f, .26f, d * .24f), DistrictTile.Steel, seed % 2 == 0 ? DistrictTile.VentsBlue : DistrictTile.VentsBrass);
+                    new Vector3(w * .18f, .26f, d * .24f), DistrictTile.Steel, seed % 2 == 0 ? DistrictTile.Shutter : DistrictTile.Ochre);
         }
 
         static void Cornice(Sector s, float x, float z, float w, float d, float y, DistrictTile tile)
@@ -809,7 +809,7 @@ namespace CalroNia
             // The crown radius is 19% to 21.4% of the height. Every caller passes a non-negative
             // seed, so seed % 3 picks one of three foliage tiles.
             float sideBase = h * (.19f + .012f * (seed % 3));
-            var foliage = (DistrictTile)(DistrictTile.Foliage + seed % 3);
+            var foliage = (DistrictTile)(DistrictTile.Leaves + seed % 3);
             // The trunk is 44% of the height. The crown starts at 32% and is built from three
             // eight-sided frustums: widening, narrowing, then closing to a point.
             s.Solid(origin + Vector3.up * h * .22f, new Vector3(h * .058f, h * .44f, h * .058f), DistrictTile.Wood, DistrictTile.Wood);
@@ -874,7 +874,7 @@ namespace CalroNia
         static void Car(Sector s, float x, float z, int seed)
         {
             // Picks one of four body tiles by seed % 4. Callers pass non-negative seeds.
-            var body = (DistrictTile)(DistrictTile.CarWhite + seed % 4);
+            var body = (DistrictTile)(DistrictTile.Navy + seed % 4);
             s.Solid(new Vector3(x, .63f, z), new Vector3(3.96f, .86f, 1.62f), body, body);
             // The car is aligned with x. Its cabin sits 0.27 m toward -x, and its four wheels are
             // detail only.

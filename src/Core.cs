@@ -269,7 +269,7 @@ namespace CalroNia
     [Serializable]
     public sealed class EnvironmentConfig
     {
-        public SiteKind site = SiteKind.Urban;
+        public SiteKind site = SiteKind.Downtown;
         public WeatherKind weather = WeatherKind.Clear;
         public float windSpeedMs = 0;
         public float windFromDeg = 270;

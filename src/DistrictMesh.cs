@@ -41,7 +41,7 @@ namespace CalroNia
             var start = vertices.Count;
             var normal = Vector3.Cross(b - a, c - a).normalized;
             vertices.Add(a); vertices.Add(b); vertices.Add(c);
-            var min = DistrictAtlas.Min(tile), max = DistrictAtlas.Max(tile);
+            Vector2 min = DistrictAtlas.Min(tile), max = DistrictAtlas.Max(tile);
             // a maps to the card's lower-left UV, b to lower-right and c to upper-right. For a
             // triangle, d is never used.
             uv.Add(min); uv.Add(new Vector2(max.x, min.y)); uv.Add(max);
@@ -68,7 +68,7 @@ namespace CalroNia
         /// </summary>
         public void Box(Vector3 center, Vector3 size, DistrictTile wall, DistrictTile roof)
         {
-            var lo = center - size / 2f, hi = center + size / 2f;
+            Vector3 lo = center - size / 2f, hi = center + size / 2f;
             Walls(lo, hi, wall);
             Ground(center.x, hi.y, center.z, size.x, size.z, roof);
             Quad(new Vector3(lo.x, lo.y, hi.z), new Vector3(lo.x, lo.y, lo.z),
@@ -122,7 +122,7 @@ namespace CalroNia
                 var next = rotation + Mathf.PI * 2 * (i + 1) / sides;
                 var ring = new Vector3(Mathf.Cos(angle), 0, Mathf.Sin(angle));
                 var ring2 = new Vector3(Mathf.Cos(next), 0, Mathf.Sin(next));
-                var bottomA = at + ring * bottom, bottomB = at + ring2 * bottom;
+                Vector3 bottomA = at + ring * bottom, bottomB = at + ring2 * bottom;
                 var topA = at + ring * top + Vector3.up * height;
                 // A zero top radius makes each side a triangle meeting at the apex, which gives a
                 // cone or pyramid.

@@ -260,13 +260,13 @@ namespace CalroNia
             if (SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null)
                 throw new InvalidOperationException(Loc.T("Для записи видео нужен видеовыход."));
 
-            // Resolution and rate follow the graphics preset: Minimal 640×360 at 12 fps, Detailed
+            // Resolution and rate follow the graphics preset: Low 640×360 at 12 fps, Detailed
             // 1280×720 at 20 fps, otherwise 960×540 at 15 fps.
-            int width = app.Graphics == GraphicsPreset.Minimal ? 640
+            int width = app.Graphics == GraphicsPreset.Low ? 640
                 : app.Graphics == GraphicsPreset.Detailed ? 1280 : 960;
             int height = width * 9 / 16;
             FrameRate = app.Graphics == GraphicsPreset.Detailed ? 20
-                : app.Graphics == GraphicsPreset.Minimal ? 12 : 15;
+                : app.Graphics == GraphicsPreset.Low ? 12 : 15;
             outputPath = destination;
             try
             {

@@ -200,7 +200,7 @@ namespace CalroNia
             Connect(profile);
             try
             {
-                launcher = new FirmwareLaunch(profile, file, serial, bridgePort, configuratorPort, nativeControl: false);
+                launcher = new FirmwareLaunch(profile, file, serial, bridgePort, configuratorPort, externalFirmware: false);
                 startupDeadline = Clock + 45;
                 Status = "Запуск локального SITL…";
             }
@@ -224,7 +224,7 @@ namespace CalroNia
             if (!serial) return;
             try
             {
-                launcher = new FirmwareLaunch(profile, null, true, bridgePort, configuratorPort, nativeControl: true);
+                launcher = new FirmwareLaunch(profile, null, true, bridgePort, configuratorPort, externalFirmware: true);
                 externalConfigurator = true;
             }
             catch (Exception exception)
@@ -593,7 +593,7 @@ namespace CalroNia
             };
             // Betaflight time comes from real time since connect plus 0.001 s, while ArduPilot
             // gets the summed simulated timestamp.
-            if (Profile.firmware == FirmwareKind.Betaflight) sample.time = Clock - betaflightEpoch + 0.001;
+            if (Profile.firmware == FirmwareKind.Betaflight2026) sample.time = Clock - betaflightEpoch + 0.001;
             // Only live steps are traced; a write error closes the trace and notifies without
             // stopping the flight.
             if (live && trace != null)
@@ -606,7 +606,7 @@ namespace CalroNia
                     CloseTrace();
                     app.UI.Notify(Loc.T("Запись SITL остановлена: ") + exception.Message);
                 }
-            if (Profile.firmware == FirmwareKind.Betaflight)
+            if (Profile.firmware == FirmwareKind.Betaflight2026)
             {
                 Send(state, FirmwareWire.WriteBetaflightState(state, sample), bfState);
                 // Sensor state goes every step, RC only while the stick is usable.
@@ -755,7 +755,7 @@ namespace CalroNia
                 throw new ArgumentException(Loc.T("Проверьте диапазон PWM моторов."));
             if (outputs == null || yawReaction == null || outputs.Length != rotors || yawReaction.Length != rotors)
                 throw new ArgumentException(Loc.T("Укажите выход и знак реактивного момента для каждого ротора."));
-            int ceiling = firmware == FirmwareKind.Betaflight ? 16 : 32;
+            int ceiling = firmware == FirmwareKind.Betaflight2026 ? 16 : 32;
             // Sized one past the ceiling so 1-based output numbers index it directly and
             // duplicates are caught.
             var seen = new bool[ceiling + 1];

@@ -413,7 +413,7 @@ namespace CalroNia
             }
             // On macOS the native window is framed over the named screen; success ends here one
             // frame later, without touching Unity's fullscreen mode.
-            if (macWindow.Show(display.name))
+            if (Application.platform == RuntimePlatform.OSXPlayer && macWindow.Show(display.name))
             {
                 yield return null;
                 yield break;

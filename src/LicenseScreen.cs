@@ -441,7 +441,7 @@ namespace CalroNia
                 // Like the other offline actions, renewing with an existing lease doesn't need the
                 // terms to be accepted.
                 if (!license.HasLease && !RequireTerms()) return;
-                GUIUtility.systemCopyBuffer = license.RequestText();
+                GUIUtility.systemCopyBuffer = license.RequestText(1);
                 Status(license.HasLease ? "Запрос продления скопирован." : "Запрос скопирован. Вставьте его на странице активации.");
             });
         }
@@ -453,7 +453,7 @@ namespace CalroNia
                 if (!license.HasLease && !RequireTerms()) return;
                 // Opens the folder of the saved request file as a file URI, so the system file
                 // browser shows where the file was written.
-                Application.OpenURL(new Uri(Path.GetDirectoryName(license.ExportRequest())).AbsoluteUri);
+                Application.OpenURL(new Uri(Path.GetDirectoryName(license.ExportRequest(1))).AbsoluteUri);
                 Status("Сохранён файл CalroNia.calronia-request.");
             });
         }

@@ -253,7 +253,7 @@ namespace CalroNia
             PilotCommand command = app.Radio.Command;
             // With keyboard control, the held keyboard throttle replaces the command's throttle,
             // so a keyboard pilot must also start at 5% or less.
-            if (app.Radio.Source == CommandSource.Keyboard)
+            if (app.Radio.Source == InputKind.Keyboard)
                 command.throttle = app.Radio.KeyboardThrottle;
             if (!command.IsUsable || command.throttle > 0.05f)
             {
@@ -284,7 +284,7 @@ namespace CalroNia
                 // definition's environment.
                 app.ApplyMissionSetup(app.CreateMissionAircraft(current), current.Environment.Clone());
                 app.View.View = current.Kind switch { MissionKind.Photo => FlightView.FPV,
-                    MissionKind.Video => FlightView.Gimbal, _ => FlightView.Chase };
+                    MissionKind.Video => FlightView.Gimbal, _ => FlightView.Follow };
                 if (current.Kind == MissionKind.Video) app.View.SetGimbal(0f, 0f, 64f);
                 app.View.FpvTilt = -8f;
                 app.View.FpvFov = 78f;
@@ -896,7 +896,7 @@ namespace CalroNia
         {
             if (app.Video == null || !app.Video.Recording)
                 return;
-            try { app.Video.Stop(saveFile: false); } catch (System.Exception ex) { app.UI.Notify(Loc.T("Ошибка записи видео: ") + ex.Message); }
+            try { app.Video.Stop(save: false); } catch (System.Exception ex) { app.UI.Notify(Loc.T("Ошибка записи видео: ") + ex.Message); }
         }
 
         /// <summary>

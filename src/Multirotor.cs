@@ -599,7 +599,7 @@ namespace CalroNia
                 }
                 // Flow is evaluated at the larger of the lagged duty and half the commanded or
                 // firmware duty.
-                PowertrainMetrics baseFlow = Powertrain.Evaluate(Math.Max(
+                MotorPoint baseFlow = Powertrain.Evaluate(Math.Max(
                     r.duty, (firmwareDrive ? FirmwareDuty[i] : throttle) * 0.5),
                     VoltageV, rho, Config.motor, Config.prop,
                     Config.escCurrentA, r.temperatureC, Config.thrustCurve);

@@ -104,7 +104,7 @@ namespace CalroNia
                 {
                     var c = Profile.Channels[index];
                     return (float)Powertrain.NormalizeAxis(
-                        RawValues[index], c.minimum, c.center, c.maximum, c.invert, index == 3);
+                        RawValues[index], c.minimum, c.center, c.maximum, c.invert, index == 3, 0, 0);
                 }
                 var values = Command;
                 if (Source != InputKind.UsbRadio || !values.IsUsable) return values;
@@ -892,7 +892,7 @@ namespace CalroNia
                     case RadioAction.Camera: if (rising) CameraRequested?.Invoke(); break;
                     case RadioAction.Emergency: if (rising) EmergencyRequested?.Invoke(); break;
                     case RadioAction.FlightMode: if (rising) FlightModeRequested?.Invoke(); break;
-                    case RadioAction.Vtol:
+                    case RadioAction.VtolTransition:
                         // Фиксатор: передаётся и включение, и выключение по фронту,
                         // а не на постоянном удержании.
                         if (rising || falling) VtolStateRequested?.Invoke(active);
@@ -912,7 +912,7 @@ namespace CalroNia
             {
                 // Модальное окно или фокус из другого приложения делает старую верификацию
                 // VTOL недействительной: после возврата переключатель надо увидеть OFF.
-                actionReady[(int)RadioAction.Vtol] = false;
+                actionReady[(int)RadioAction.VtolTransition] = false;
                 return;
             }
             var keyboard = Keyboard.current;
@@ -922,7 +922,7 @@ namespace CalroNia
             var editing = selected != null ? selected.GetComponent<InputField>() : null;
             bool typing = editing != null && editing.isFocused;
             // Глобальная клавиша VTOL не имеет права нажимать уже удержанный кнопкой UI фиксатор.
-            if (typing) actionReady[(int)RadioAction.Vtol] = false;
+            if (typing) actionReady[(int)RadioAction.VtolTransition] = false;
 
             if (Source == InputKind.Keyboard)
             {

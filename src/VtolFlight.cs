@@ -241,7 +241,7 @@ namespace CalroNia
             float targetPitch = command.pitch * .28f;
             float targetRoll = -command.roll * .13f;
             var attitude = FlightRecorder.AircraftAngles(rotation);
-            if (config.mode == DroneMode.TiltProp)
+            if (config.mode == ControlMode.Angle)
             {
                 // Full roll stick asks for 50° bank; the cosine is floored so required lift stays
                 // bounded in steep banks.

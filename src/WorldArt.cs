@@ -52,10 +52,10 @@ namespace CalroNia
 
         public void SetGraphics(GraphicsPreset preset)
         {
-            // Only the Laptop preset hides the roadside grass; every other preset turns it back
+            // Only the Low preset hides the roadside grass; every other preset turns it back
             // on.
             foreach (MeshRenderer renderer in verge)
-                renderer.enabled = preset != GraphicsPreset.Laptop;
+                renderer.enabled = preset != GraphicsPreset.Low;
         }
 
         // Merges enabled, readable single-submesh renderers that share a 160 m
