@@ -297,14 +297,14 @@ namespace UnityEngine
             return method;
         }
 
-        internal static void Send(MonoBehaviour b, string name, object argument = null)
+        internal static void Send(MonoBehaviour b, string name, params object[] arguments)
         {
             MethodInfo method = Message(b.GetType(), name);
             if (method == null) return;
             try
             {
                 var parameters = method.GetParameters();
-                object result = method.Invoke(b, parameters.Length == 0 ? null : new[] { argument });
+                object result = method.Invoke(b, parameters.Length == 0 ? null : arguments);
                 if (result is IEnumerator routine && (name == "Start")) b.StartCoroutine(routine);
             }
             catch (Exception error) { Report(error); }

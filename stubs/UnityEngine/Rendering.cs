@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Unity engine (not the engine's code): cameras, meshes, materials, lights,
- * textures, fonts, audio and the render settings. Nothing is drawn: cameras leave their target
+ * textures, fonts and the render settings. Nothing is drawn: cameras leave their target
  * blank; meshes keep their data (colliders read it); textures keep pixels in memory and encode
  * PNG and JPEG through StbImageWriteSharp and decode through StbImageSharp. Settings whose values
  * nothing reads back are kept and do nothing.
@@ -498,36 +498,6 @@ namespace UnityEngine
             new Font(fontNames.FirstOrDefault() ?? "Sans", c => true);
         public static Font CreateDynamicFontFromOSFont(string fontName, int size) => CreateDynamicFontFromOSFont(new[] { fontName }, size);
         public static string[] GetOSInstalledFontNames() => new[] { "Sans" };
-    }
-
-    public class AudioClip : Object
-    {
-        public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
-    }
-
-    /// <summary>Sound output is not played; OnAudioFilterRead is not called by the stand-in.</summary>
-    public class AudioSource : Behaviour
-    {
-        public AudioClip clip { get; set; }
-        public bool loop { get; set; }
-        public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
-        public float spatialBlend { get; set; }
-        public bool playOnAwake { get; set; } = true;
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
-    }
-
-    public class AudioListener : Behaviour { }
-
-    public static class AudioSettings
-    {
-        public static int outputSampleRate => 48000;
     }
 
     public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
