@@ -1131,7 +1131,7 @@ namespace CalroNia
                 || failure is ArgumentException || failure is XmlException)
             { throw new InvalidDataException("Подпись или содержимое файла недействительны."); }
         }
-        public static Uri Service() => new Uri("https://license.calronia.example/");
+        public static Uri Service() => new Uri(Environment.GetEnvironmentVariable("CALRONIA_LICENSE_SERVICE") is { Length: > 0 } address ? address : "https://license.calronia.example/");
         /// <summary>
         /// Asks the service for a signed status; returns false only when a nonce-matched signed
         /// reply reports this activation inactive and no activation remains current. Network

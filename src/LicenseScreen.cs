@@ -387,7 +387,7 @@ namespace CalroNia
             transferOfferUntil = 0;
             // The state is reset even when the button doesn't exist yet.
             if (transferButton == null) return;
-            transferButton.GetComponentInChildren<Text>().text = Loc.T("Перенести лицензию");
+            transferButton.GetComponentInChildren<Text>(true).text = Loc.T("Перенести лицензию");
             transferButton.gameObject.SetActive(false);
         }
 

@@ -7,6 +7,7 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
+using System.Text;
 using UnityEngine;
 
 namespace CalroNia
@@ -21,7 +22,7 @@ namespace CalroNia
         {
             string[] extensions = (extensionsCsv ?? "").Split(',').Select(e => e.Trim().TrimStart('.'))
                 .Where(e => e.Length > 0).ToArray();
-            var start = new ProcessStartInfo { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
+            var start = new ProcessStartInfo { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8, CreateNoWindow = true };
             switch (Application.platform)
             {
                 case RuntimePlatform.WindowsPlayer:

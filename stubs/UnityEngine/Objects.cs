@@ -106,7 +106,7 @@ namespace UnityEngine
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
-        public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
 
@@ -153,7 +153,7 @@ namespace UnityEngine
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);
         public T[] GetComponents<T>() => owner.GetComponents<T>();
-        public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>()
         {
@@ -351,11 +351,11 @@ namespace UnityEngine
             foreach (Transform child in children.ToList())
                 foreach (Transform t in child.SelfAndDescendants()) yield return t;
         }
-        public T GetComponentInChildren<T>()
+        public T GetComponentInChildren<T>(bool includeInactive = false)
         {
             foreach (Transform t in SelfAndDescendants())
             {
-                if (!t.gameObject.activeInHierarchy) continue;
+                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
                 T found = t.gameObject.GetComponent<T>();
                 if (found != null) return found;
             }
