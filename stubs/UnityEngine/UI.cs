@@ -138,6 +138,12 @@ namespace UnityEngine
         /// <summary>Clicks a button, or focuses a field by its placeholder, or flips a toggle; false when none matches.</summary>
         public static bool Click(string label)
         {
+            try { return Pointer(label); }
+            catch (Exception error) { EngineLoop.Report(error); return true; }
+        }
+
+        static bool Pointer(string label)
+        {
             Button button = FindButton(label);
             if (button != null) { EventSystem.current?.SetSelectedGameObject(button.gameObject); button.Press(); return true; }
             Toggle toggle = FindToggle(label);
@@ -152,7 +158,10 @@ namespace UnityEngine
         {
             InputField field = EventSystem.current?.currentSelectedGameObject?.GetComponent<InputField>();
             if (field == null || !field.IsInteractable()) return false;
-            foreach (char c in text) field.Append(c);
+            // As the event system does, an exception of a listener is logged and typing goes on.
+            foreach (char c in text)
+                try { field.Append(c); }
+                catch (Exception error) { EngineLoop.Report(error); }
             return true;
         }
 
