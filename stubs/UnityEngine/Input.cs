@@ -156,6 +156,9 @@ namespace UnityEngine.InputSystem
 
         static void Attach(InputDevice device)
         {
+            // A second device of the same name gets a number, so control paths stay unique.
+            string baseName = device.name;
+            for (int n = 1; deviceList.Any(d => d.name == device.name); n++) device.name = baseName + n;
             device.deviceId = ++nextId;
             device.added = true;
             deviceList.Add(device);
@@ -167,6 +170,7 @@ namespace UnityEngine.InputSystem
             var work = pending.ToList();
             pending.Clear();
             foreach (Action action in work) action();
+            foreach (HidRadio radio in deviceList.OfType<HidRadio>().ToList()) radio.Poll(Time.realtimeSinceStartupAsDouble);
         }
 
         /// <summary>Presses or releases a key at the start of the next frame.</summary>
@@ -190,20 +194,30 @@ namespace UnityEngine.InputSystem
         {
             if (!device.added) return;
             applyState();
-            device.lastUpdateTime = Time.realtimeSinceStartupAsDouble;
-            var eventPtr = new InputEventPtr(typeof(StateEvent), Time.realtimeSinceStartupAsDouble);
-            foreach (var listener in eventListeners.ToList()) listener(eventPtr, device);
+            SendStateEvent(device, Time.realtimeSinceStartupAsDouble);
         });
+
+        /// <summary>Tells the listeners of onEvent that a state report of the device arrived at that time.</summary>
+        internal static void SendStateEvent(InputDevice device, double time)
+        {
+            device.lastUpdateTime = time;
+            var eventPtr = new InputEventPtr(typeof(StateEvent), time);
+            foreach (var listener in eventListeners.ToList()) listener(eventPtr, device);
+        }
     }
 
     /// <summary>
     /// A stand-in USB radio: the HID device of an Oxbot radio (vendor 0x303A, product 0x4005) with
-    /// stick axes and switch buttons, which the host plugs in, moves and unplugs.
+    /// stick axes and switch buttons, which the host plugs in, moves and unplugs. While plugged in it
+    /// sends a state report ReportRate times a second, as a radio does whether or not a stick moves.
     /// </summary>
     public sealed class HidRadio : HID.HID
     {
         public readonly List<AxisControl> Sticks = new List<AxisControl>();
         public readonly List<ButtonControl> Switches = new List<ButtonControl>();
+        /// <summary>Reports a second; zero makes the radio fall silent while it stays plugged in.</summary>
+        public float ReportRate { get; set; } = 100f;
+        double nextReport = -1;
 
         public HidRadio(string serial = "CN-0001", int axes = 8, int switches = 8)
         {
@@ -228,6 +242,16 @@ namespace UnityEngine.InputSystem
 
         /// <summary>Sends a report without changing anything (a radio reports all the time).</summary>
         public void Report() => InputSystem.QueueStateEvent(this, () => { });
+
+        /// <summary>Sends the reports due since the last input update, each with its own time.</summary>
+        internal void Poll(double now)
+        {
+            if (ReportRate <= 0) { nextReport = -1; return; }
+            double interval = 1.0 / ReportRate;
+            // After a stall (or on the first update) the radio reports from now on; missed reports are not queued.
+            if (nextReport < 0 || now - nextReport > 0.25) nextReport = now;
+            for (; nextReport <= now && added; nextReport += interval) InputSystem.SendStateEvent(this, nextReport);
+        }
     }
 }
 

@@ -351,19 +351,25 @@ namespace UnityEngine
             foreach (Transform child in children.ToList())
                 foreach (Transform t in child.SelfAndDescendants()) yield return t;
         }
+        /// <summary>This object, searched whatever its state, then its children depth first, leaving out inactive children and what is under them.</summary>
+        IEnumerable<Transform> SearchedChildren(bool includeInactive)
+        {
+            yield return this;
+            foreach (Transform child in children.ToList())
+                if (includeInactive || child.gameObject.activeSelf)
+                    foreach (Transform t in child.SearchedChildren(includeInactive)) yield return t;
+        }
         public T GetComponentInChildren<T>()
         {
-            foreach (Transform t in SelfAndDescendants())
+            foreach (Transform t in SearchedChildren(false))
             {
-                if (!t.gameObject.activeInHierarchy) continue;
                 T found = t.gameObject.GetComponent<T>();
                 if (found != null) return found;
             }
             return default;
         }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
-            SelfAndDescendants().Where(t => includeInactive || t.gameObject.activeInHierarchy)
-                .SelectMany(t => t.gameObject.GetComponents<T>()).ToArray();
+            SearchedChildren(includeInactive).SelectMany(t => t.gameObject.GetComponents<T>()).ToArray();
     }
 
     public enum Space { World, Self }

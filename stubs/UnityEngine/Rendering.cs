@@ -58,7 +58,9 @@ namespace UnityEngine
         /// <summary>Renders into the target: nothing is drawn, so the target keeps the clear colour.</summary>
         public void Render()
         {
-            if (targetTexture != null && clearFlags == CameraClearFlags.SolidColor) targetTexture.Clear(backgroundColor);
+            if (targetTexture == null) return;
+            targetTexture.Create();
+            if (clearFlags == CameraClearFlags.SolidColor) targetTexture.Clear(backgroundColor);
         }
     }
 
@@ -386,6 +388,8 @@ namespace UnityEngine
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
             RenderTexture active = RenderTexture.active;
+            // A render texture not yet created is created on first use, as the engine does.
+            active?.Create();
             for (int y = 0; y < (int)source.height; y++)
                 for (int x = 0; x < (int)source.width; x++)
                 {

@@ -258,9 +258,9 @@ namespace UnityEngine
         {
             int index = displays.FindIndex(d => d.name == name);
             if (index < 0) return false;
-            string current = displays.Count > windowDisplay ? displays[windowDisplay].name : null;
             displays.RemoveAt(index);
-            windowDisplay = Math.Max(0, displays.FindIndex(d => d.name == current));
+            if (index < windowDisplay) windowDisplay--;
+            else if (index == windowDisplay) { windowDisplay = 0; mainWindowPosition = Vector2Int.zero; }
             return true;
         }
     }

@@ -114,7 +114,33 @@ namespace UnityEngine
             EngineLoop.Roots.SelectMany(r => r.SelfAndDescendants()).SelectMany(t => t.gameObject.components.OfType<T>()).Where(c => !c.destroyed);
 
         static bool Shown(Component c) => c.gameObject.activeInHierarchy && (c is not Behaviour b || b.enabled) &&
-            c.GetComponentsInParentAll<Canvas>().All(x => x.enabled);
+            c.GetComponentsInParentAll<Canvas>().All(x => x.enabled) && Groups(c).All(g => g.alpha > 0f);
+
+        /// <summary>The enabled canvas groups that rule the component, nearest first, up to one that ignores its parents.</summary>
+        static IEnumerable<CanvasGroup> Groups(Component c)
+        {
+            for (Transform t = c.transform; t != null; t = t.parent)
+                foreach (CanvasGroup group in t.gameObject.GetComponents<CanvasGroup>())
+                {
+                    if (!group.enabled) continue;
+                    yield return group;
+                    if (group.ignoreParentGroups) yield break;
+                }
+        }
+
+        /// <summary>Sorting order of the canvas that draws the component: the nearest one that overrides sorting, else the root canvas.</summary>
+        static int DrawOrder(Component c)
+        {
+            Canvas[] canvases = c.GetComponentsInParentAll<Canvas>();
+            Canvas own = canvases.FirstOrDefault(x => x.overrideSorting) ?? canvases.LastOrDefault();
+            return own != null ? own.sortingOrder : 0;
+        }
+
+        /// <summary>Controls in the order they are drawn: by canvas sorting order, then hierarchy order.</summary>
+        static IEnumerable<T> Drawn<T>() where T : Component => Ordered<T>().OrderBy(DrawOrder);
+
+        /// <summary>Shown and reachable by the pointer: no canvas group above it blocks raycasts.</summary>
+        static bool Pointable(Component c) => Shown(c) && Groups(c).All(g => g.blocksRaycasts);
 
         /// <summary>The active texts on screen, in hierarchy order.</summary>
         public static List<string> ScreenTexts() =>
@@ -122,26 +148,26 @@ namespace UnityEngine
 
         /// <summary>The active, interactable button whose label contains the text (the last one drawn, on top).</summary>
         public static Button FindButton(string label) =>
-            Ordered<Button>().Where(b => Shown(b) && b.IsInteractable() &&
+            Drawn<Button>().Where(b => Pointable(b) && b.IsInteractable() &&
                 b.GetComponentsInChildren<Text>().Any(t => t.enabled && t.text != null && t.text.Contains(label, StringComparison.OrdinalIgnoreCase)))
                 .LastOrDefault();
 
         public static Toggle FindToggle(string label) =>
-            Ordered<Toggle>().Where(b => Shown(b) && b.IsInteractable() &&
+            Drawn<Toggle>().Where(b => Pointable(b) && b.IsInteractable() &&
                 b.GetComponentsInChildren<Text>().Any(t => t.text != null && t.text.Contains(label, StringComparison.OrdinalIgnoreCase)))
                 .LastOrDefault();
 
         public static InputField FindField(string placeholder) =>
-            Ordered<InputField>().Where(f => Shown(f) && f.IsInteractable() && f.placeholder is Text p &&
+            Drawn<InputField>().Where(f => Pointable(f) && f.IsInteractable() && f.placeholder is Text p &&
                 p.text != null && p.text.Contains(placeholder, StringComparison.OrdinalIgnoreCase)).LastOrDefault();
 
         /// <summary>Clicks a button, or focuses a field by its placeholder, or flips a toggle; false when none matches.</summary>
         public static bool Click(string label)
         {
             Button button = FindButton(label);
-            if (button != null) { EventSystem.current?.SetSelectedGameObject(button.gameObject); button.Press(); return true; }
+            if (button != null) { EventSystem.current?.SetSelectedGameObject(button.gameObject); Handle(button.Press); return true; }
             Toggle toggle = FindToggle(label);
-            if (toggle != null) { toggle.isOn = !toggle.isOn; return true; }
+            if (toggle != null) { EventSystem.current?.SetSelectedGameObject(toggle.gameObject); Handle(() => toggle.isOn = !toggle.isOn); return true; }
             InputField field = FindField(label);
             if (field != null) { EventSystem.current?.SetSelectedGameObject(field.gameObject); return true; }
             return false;
@@ -152,8 +178,15 @@ namespace UnityEngine
         {
             InputField field = EventSystem.current?.currentSelectedGameObject?.GetComponent<InputField>();
             if (field == null || !field.IsInteractable()) return false;
-            foreach (char c in text) field.Append(c);
+            foreach (char c in text) Handle(() => field.Append(c));
             return true;
+        }
+
+        /// <summary>Runs the listeners of a pointer or keyboard event; what they throw is logged, as the event system does.</summary>
+        static void Handle(Action action)
+        {
+            try { action(); }
+            catch (Exception error) { EngineLoop.Report(error); }
         }
 
         internal static T[] GetComponentsInParentAll<T>(this Component c)
@@ -432,7 +465,8 @@ namespace UnityEngine.UI
                 case ContentType.Alphanumeric:
                     return char.IsLetterOrDigit(c) && c < 128;
                 case ContentType.EmailAddress:
-                    return c < 128 && (char.IsLetterOrDigit(c) || "!#$%&'*+-/=?^_`{|}~.@".IndexOf(c) >= 0) && !(c == '@' && before.Contains('@'));
+                    return c < 128 && (char.IsLetterOrDigit(c) || "!#$%&'*+-/=?^_`{|}~.@".IndexOf(c) >= 0) && !(c == '@' && before.Contains('@'))
+                        && !(c == '.' && before.EndsWith('.'));
                 case ContentType.Name:
                     return char.IsLetter(c) || c == ' ' || c == '\'' || c == '-';
                 default:

@@ -37,7 +37,7 @@ namespace CalroNia.Tests
         public static string FindRepo()
         {
             for (string dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
-                if (Directory.Exists(Path.Combine(dir, "StreamingAssets")) && Directory.Exists(Path.Combine(dir, "src"))) return dir;
+                if (File.Exists(Path.Combine(dir, "src", "CalroNia.csproj"))) return dir;
             throw new DirectoryNotFoundException("repository root");
         }
 
