@@ -23,9 +23,24 @@ namespace CalroNia.Tests
         /// <summary>A fresh player; with start, the app object as the scene would create it, and its first frame.</summary>
         public AppHost(bool start = true, bool batchMode = true)
         {
+            this.batchMode = batchMode;
+            Boot();
+            if (start) Start();
+        }
+        readonly bool batchMode;
+
+        void Boot()
+        {
             ResetStatics();
             EngineLoop.Boot(Data, Path.Combine(Repo, "StreamingAssets"), Path.Combine(Data, "CalroNia_Data"), batchMode, false);
-            if (start) Start();
+        }
+
+        /// <summary>Closes the app as closing the window does, then starts it again on the same data folder.</summary>
+        public void Restart()
+        {
+            EngineLoop.Quit();
+            Boot();
+            Start();
         }
 
         public void Start()
