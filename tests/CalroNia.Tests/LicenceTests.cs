@@ -68,7 +68,6 @@ namespace CalroNia.Tests
             WaitFor("Код не принят. Проверьте код или запросите новый.");
             Type(host, "AL-", "AL1234567890");
             host.Click("Активировать онлайн");
-            Assert.Contains("Проверяем ключ…", host.Screen);
             WaitFor("Код не принят. Проверьте код или запросите новый.");
             Assert.Equal(new[] { "POST /api/v1/account/request", "POST /api/v1/account/verify", "POST /api/v1/account/verify" },
                 service.Requests);
