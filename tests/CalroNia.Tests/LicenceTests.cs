@@ -68,6 +68,7 @@ namespace CalroNia.Tests
             WaitFor("Код не принят. Проверьте код или запросите новый.");
             Type(host, "AL-", "AL1234567890");
             host.Click("Активировать онлайн");
+            for (var until = DateTime.UtcNow.AddSeconds(15); service.Requests.Count < 3 && DateTime.UtcNow < until;) { Thread.Sleep(10); host.Frame(); }
             WaitFor("Код не принят. Проверьте код или запросите новый.");
             Assert.Equal(new[] { "POST /api/v1/account/request", "POST /api/v1/account/verify", "POST /api/v1/account/verify" },
                 service.Requests);
