@@ -161,9 +161,10 @@ namespace CalroNia
                 // Sample index maps to world space centered on the origin: x = 0 gives -1000, x =
                 // 256 gives 0 and x = 512 gives 1000.
                 float worldX = x / 512f * 2000f - 1000f, worldZ = z / 512f * 2000f - 1000f;
-                float distance = new Vector2(worldX, worldZ).magnitude;
-                // Outside the civil case, relief rises from flat within 180 m of the origin to
-                // full strength beyond 430 m, which keeps the airfield area level.
+                float distance = new Vector2(worldX, worldZ - 120f).magnitude;
+                // Outside the civil case, relief rises from flat within 180 m of the runway's
+                // centre (z = 120) to full strength beyond 430 m, which keeps the airfield area,
+                // its runway and its gates level.
                 float falloff = Mathf.SmoothStep(0, 1, Mathf.InverseLerp(180, 430, distance));
                 // Two Perlin octaves weighted 0.65 and 0.15 sum to at most 0.8 of the terrain
                 // height.
