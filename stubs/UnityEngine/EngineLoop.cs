@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Unity engine (not the engine's code): the player loop. One call of Frame is one
- * frame with its delta; the start (stubs/Player) and the tests share it. It runs Start, Update,
- * FixedUpdate with the physics step, the async continuations posted to the main thread, coroutines,
+ * frame with its delta; the start (stubs/Player) and the tests share it. It runs Start, FixedUpdate
+ * with the physics step, Update, the async continuations posted to the main thread, coroutines,
  * LateUpdate, end-of-frame coroutines and deferred destroys, and sends the application messages.
  */
 using System;
@@ -80,12 +80,13 @@ namespace UnityEngine
         public static void Frame(float unscaledDelta)
         {
             SynchronizationContext.SetSynchronizationContext(context);
+            // Objects destroyed between frames (by the host) go before this frame begins.
+            FlushDestroys();
             Time.BeginFrame(unscaledDelta);
             FrameStarting?.Invoke();
             StartPending();
-            foreach (MonoBehaviour b in Live()) Send(b, "Update");
-            RunPosted();
-            // Fixed steps as often as the scaled time of this frame allows.
+            // As in the engine, the fixed steps of this frame's scaled time come before Update, so
+            // objects destroyed during the last frame are gone before the physics sees them.
             while (Time.fixedTimeDouble + Time.fixedDeltaTime <= Time.timeDouble + 1e-9)
             {
                 Time.fixedTimeDouble += Time.fixedDeltaTime;
@@ -97,6 +98,8 @@ namespace UnityEngine
                 }
                 finally { Time.inFixedStep = false; }
             }
+            foreach (MonoBehaviour b in Live()) Send(b, "Update");
+            RunPosted();
             RunCoroutines(false);
             foreach (MonoBehaviour b in Live()) Send(b, "LateUpdate");
             RunPosted();

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using CalroNia;
 using UnityEngine;
@@ -69,6 +70,94 @@ namespace CalroNia.Tests
             Assert.True(decoded.LoadImage(file.Skip(first).ToArray()));
             Assert.Equal(64, decoded.width);
             Assert.InRange(decoded.GetPixel(10, 10).b, .8f, 1f);
+        }
+    
+
+        [Fact]
+        public void FlightReportIsKeptInDemoAndItsFilesWrittenBehindTheCheck()
+        {
+            using var host = new AppHost();
+            host.App.SetMenuOpen(false);
+            host.Key("space");
+            host.Hold("w", 1.5f);
+            host.Key("space");
+            Assert.False(host.App.Drone.Running);
+            FlightReport report = host.App.Recorder.History.Single();
+            Assert.Equal(Loc.T("Завершён пилотом"), report.outcome);
+            Assert.Equal("", host.App.Recorder.LastSaved);
+
+            string json = host.App.Recorder.Save(report);
+            Assert.StartsWith(Path.Combine(host.Data, "Data", "Reports"), json);
+            Assert.EndsWith("-flight.json", json);
+            var loaded = JsonUtility.FromJson<FlightReport>(File.ReadAllText(json));
+            Assert.Equal(report.samples.Count, loaded.samples.Count);
+            Assert.True(loaded.samples.Max(sample => sample.altitudeAGL) > 0.5f);
+            string[] csv = File.ReadAllLines(Path.ChangeExtension(json, ".csv"));
+            Assert.Equal(report.samples.Count + 1, csv.Length);
+        }
+
+        /// <summary>BeginAuto's own steps after its licence check, reached without a licence.</summary>
+        static void BeginAutoBehindTheCheck(CalroNiaBootstrap app, string scenario)
+        {
+            const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+            app.SetMenuOpen(false); app.Reset();
+            typeof(CalroNiaBootstrap).GetProperty("AutomatedScenario").SetValue(app, scenario);
+            app.Drone.Command = PilotCommand.Neutral;
+            Assert.True(app.Drone.Begin(out string error), error);
+            app.Recorder.Begin(app.Drone, scenario, app.Radio, null, "");
+            typeof(CalroNiaBootstrap).GetMethod("SetFlightSpeed", Private).Invoke(app, new object[] { 4f });
+        }
+
+        [Theory]
+        [InlineData("Hover")]
+        [InlineData("Motor failure")]
+        public void AutomatedTestHoldsThreeMetresForThirtySecondsAndReports(string scenario)
+        {
+            using var host = new AppHost();
+            host.App.ConfigureEnvironment(new EnvironmentConfig());
+            Assert.True(host.App.ActivationOpen);
+            host.Click("Вернуться в демо");
+            host.App.SelectPreset(1);
+            BeginAutoBehindTheCheck(host.App, scenario);
+            Assert.Equal(4f, Time.timeScale);
+            host.Run(2f);
+            Assert.InRange(host.App.Drone.AltitudeAGL, 2.5f, 3.5f);
+            host.Run(6f);
+            Assert.False(host.App.Drone.Running);
+            Assert.Equal(1f, Time.timeScale);
+            FlightReport report = host.App.Recorder.History.Single();
+            Assert.Equal(Loc.T("Автотест завершён"), report.outcome);
+            Assert.InRange(report.durationS, 30f, 30.1f);
+            Assert.Equal(scenario == "Motor failure", host.App.Drone.Rotors[0].failed);
+            if (scenario == "Hover") Assert.InRange(report.hoverRmsM, 0f, 0.3f);
+        }
+
+        [Fact]
+        public void QuadPlaneGoesToCruiseAndBackBehindTheCheck()
+        {
+            using var host = new AppHost();
+            DroneConfig quadPlane = Presets.Drones().Single(c => c.IsVtol);
+            host.App.SelectPreset(Array.IndexOf(Presets.Drones().Select(c => c.name).ToArray(), quadPlane.name));
+            Assert.True(host.App.ActivationOpen);
+            host.Click("Вернуться в демо");
+            // The path missions take to a mission's own aircraft.
+            host.App.ApplyMissionSetup(quadPlane, new EnvironmentConfig { site = SiteKind.Airfield });
+            host.App.SetMenuOpen(false);
+            host.Key("space");
+            Assert.True(host.App.Drone.Running, host.Screen);
+            host.Key("t");
+            Assert.Equal(VtolMode.Hover, host.App.Drone.VtolMode);
+            host.Hold("w", 2.5f);
+            host.Run(3f);
+            Assert.True(host.App.Drone.AltitudeAGL > 8f, "altitude " + host.App.Drone.AltitudeAGL + " " + host.App.Drone.Running + " " + host.App.Drone.LastEvent + " thr " + host.App.Radio.KeyboardThrottle + " rpm " + host.App.Drone.Rotors[0].rpm + " " + host.App.Drone.Config.name + " " + host.App.Drone.LastImpact?.colliderName + host.App.Drone.LastImpact?.contactPointM + host.App.Drone.LastImpact?.timeS);
+            host.Key("t");
+            Assert.NotEqual(VtolMode.Hover, host.App.Drone.VtolMode);
+            host.Run(8f);
+            Assert.Equal(VtolMode.Cruise, host.App.Drone.VtolMode);
+            host.Key("t");
+            host.Run(8f);
+            Assert.Equal(VtolMode.Hover, host.App.Drone.VtolMode);
+            Assert.True(host.App.Drone.Running);
         }
     }
 }
