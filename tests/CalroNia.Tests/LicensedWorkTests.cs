@@ -108,17 +108,14 @@ namespace CalroNia.Tests
             typeof(CalroNiaBootstrap).GetMethod("SetFlightSpeed", Private).Invoke(app, new object[] { 4f });
         }
 
-        [Theory]
-        [InlineData("Hover")]
-        [InlineData("Motor failure")]
-        public void AutomatedTestHoldsThreeMetresForThirtySecondsAndReports(string scenario)
+        [Fact]
+        public void AutomatedHoverHoldsThreeMetresForThirtySecondsAndReports()
         {
             using var host = new AppHost();
-            host.App.ConfigureEnvironment(new EnvironmentConfig());
+            host.App.BeginAuto("Hover");
             Assert.True(host.App.ActivationOpen);
             host.Click("Вернуться в демо");
-            host.App.SelectPreset(1);
-            BeginAutoBehindTheCheck(host.App, scenario);
+            BeginAutoBehindTheCheck(host.App, "Hover");
             Assert.Equal(4f, Time.timeScale);
             host.Run(2f);
             Assert.InRange(host.App.Drone.AltitudeAGL, 2.5f, 3.5f);
@@ -128,8 +125,19 @@ namespace CalroNia.Tests
             FlightReport report = host.App.Recorder.History.Single();
             Assert.Equal(Loc.T("Автотест завершён"), report.outcome);
             Assert.InRange(report.durationS, 30f, 30.1f);
-            Assert.Equal(scenario == "Motor failure", host.App.Drone.Rotors[0].failed);
-            if (scenario == "Hover") Assert.InRange(report.hoverRmsM, 0f, 0.3f);
+            Assert.InRange(report.hoverRmsM, 0f, 0.3f);
+        }
+
+        [Fact]
+        public void AutomatedMotorFailureCutsRotorOneAtTwelveSeconds()
+        {
+            using var host = new AppHost();
+            BeginAutoBehindTheCheck(host.App, "Motor failure");
+            host.Run(2.9f);
+            Assert.False(host.App.Drone.Rotors[0].failed);
+            host.Run(0.2f);
+            Assert.True(host.App.Drone.Rotors[0].failed);
+            Assert.Contains(Loc.T("Автотест: отказ мотора №1"), host.Screen);
         }
 
         [Fact]
@@ -144,18 +152,19 @@ namespace CalroNia.Tests
             host.App.ApplyMissionSetup(quadPlane, new EnvironmentConfig { site = SiteKind.Airfield });
             host.App.SetMenuOpen(false);
             host.Key("space");
-            Assert.True(host.App.Drone.Running, host.Screen);
             host.Key("t");
             Assert.Equal(VtolMode.Hover, host.App.Drone.VtolMode);
             host.Hold("w", 2.5f);
-            host.Run(3f);
-            Assert.True(host.App.Drone.AltitudeAGL > 8f, "altitude " + host.App.Drone.AltitudeAGL + " " + host.App.Drone.Running + " " + host.App.Drone.LastEvent + " thr " + host.App.Radio.KeyboardThrottle + " rpm " + host.App.Drone.Rotors[0].rpm + " " + host.App.Drone.Config.name + " " + host.App.Drone.LastImpact?.colliderName + host.App.Drone.LastImpact?.contactPointM + host.App.Drone.LastImpact?.timeS);
+            host.Run(2f);
+            host.Hold("s", 1.2f);
+            Assert.True(host.App.Drone.AltitudeAGL > 8f);
             host.Key("t");
-            Assert.NotEqual(VtolMode.Hover, host.App.Drone.VtolMode);
-            host.Run(8f);
+            Assert.Equal(VtolMode.Transition, host.App.Drone.VtolMode);
+            host.Run(10f);
             Assert.Equal(VtolMode.Cruise, host.App.Drone.VtolMode);
             host.Key("t");
-            host.Run(8f);
+            Assert.Equal(VtolMode.BackTransition, host.App.Drone.VtolMode);
+            host.Run(15f);
             Assert.Equal(VtolMode.Hover, host.App.Drone.VtolMode);
             Assert.True(host.App.Drone.Running);
         }

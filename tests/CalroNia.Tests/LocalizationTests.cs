@@ -15,7 +15,8 @@ namespace CalroNia.Tests
 
         /// <summary>
         /// The keys of the Loc.T("...") and Loc.F($"...") literals in src/, with the holes of an
-        /// interpolated string numbered and their format kept as FormattableString.Format gives them.
+        /// interpolated string numbered and their format kept as FormattableString.Format gives them,
+        /// and the messages of the SITL helper.
         /// </summary>
         static IEnumerable<string> SourceKeys()
         {
@@ -34,6 +35,10 @@ namespace CalroNia.Tests
                     }));
                 }
             }
+            // The SITL helper's messages, which the firmware session shows through Loc.FirmwareMessage.
+            string helper = File.ReadAllText(Path.Combine(AppHost.Repo, "StreamingAssets", "CalroNiaSupport", "Scripts", "Sitl", "run.py"));
+            foreach (Match message in Regex.Matches(helper, @"^M_\w+ = ""([^""]*)""", RegexOptions.Multiline))
+                yield return message.Groups[1].Value;
         }
 
         [Theory]
