@@ -1,7 +1,8 @@
 /*
  * Builds the lab's menu, the flight HUD and the notices in code on one overlay canvas, and joins
- * each control to one call of the simulator. Initialize draws the canvas through the Rect, At,
- * Paint, TextInside, Label, Field, Entry, Number, Check and Button helpers: behind everything the
+ * each control to one call of the simulator. Initialize draws the canvas through LicenseScreen's
+ * Rect and Paint and its own At, TextInside, Label, Field, Entry, Number, Check and Button
+ * helpers: behind everything the
  * RawImage that shows the flight camera's reduced-resolution output, then the HUD, the menu with
  * its eight tab buttons, and the notice lines on top. The open tab is destroyed and built again
  * from the current state by RefreshPanel; the HUD and the live values of the radio, firmware and
@@ -16,6 +17,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using static CalroNia.LicenseScreen;
 
 namespace CalroNia
 {
@@ -663,19 +665,6 @@ namespace CalroNia
             return input;
         }
 
-        private static RectTransform Rect(string name, Transform parent, Vector2 min, Vector2 max,
-            Vector2 position, Vector2 size)
-        {
-            var gameObject = new GameObject(name, typeof(RectTransform));
-            var rect = gameObject.GetComponent<RectTransform>();
-            rect.SetParent(parent, false);
-            rect.anchorMin = min;
-            rect.anchorMax = max;
-            rect.anchoredPosition = position;
-            rect.sizeDelta = size;
-            return rect;
-        }
-
         /// <summary>
         /// Anchored and pivoted at the top-left of the current area, so (430, -56) puts the
         /// element's top-left corner 430 units right and 56 down.
@@ -686,13 +675,6 @@ namespace CalroNia
             rect.pivot = Vector2.up;
             rect.anchoredPosition = position;
             return rect;
-        }
-
-        private static Image Paint(RectTransform rect, Color color)
-        {
-            var image = rect.gameObject.AddComponent<Image>();
-            image.color = color;
-            return image;
         }
 
         /// <summary>

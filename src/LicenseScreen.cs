@@ -846,7 +846,7 @@ namespace CalroNia
         /// Parents first, then sets anchors; sizeDelta adds to the anchor span, so zero with
         /// stretched anchors fills the parent.
         /// </summary>
-        private static RectTransform Rect(string name, Transform parent, Vector2 min, Vector2 max,
+        internal static RectTransform Rect(string name, Transform parent, Vector2 min, Vector2 max,
             Vector2 position, Vector2 size)
         {
             var gameObject = new GameObject(name, typeof(RectTransform));
@@ -869,7 +869,7 @@ namespace CalroNia
             return rect;
         }
 
-        private static Image Paint(RectTransform rect, Color color)
+        internal static Image Paint(RectTransform rect, Color color)
         {
             // Returns the Image so callers can use it as a transition target or toggle graphic.
             var image = rect.gameObject.AddComponent<Image>();
