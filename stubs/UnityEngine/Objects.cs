@@ -359,7 +359,7 @@ namespace UnityEngine
                 if (includeInactive || child.gameObject.activeInHierarchy)
                     foreach (Transform t in child.SearchedChildren(includeInactive)) yield return t;
         }
-        public T GetComponentInChildren<T>(bool includeInactive = false)
+        public new T GetComponentInChildren<T>(bool includeInactive = false)
         {
             foreach (Transform t in SearchedChildren(includeInactive))
             {
@@ -368,7 +368,7 @@ namespace UnityEngine
             }
             return default;
         }
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
+        public new T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
             SearchedChildren(includeInactive).SelectMany(t => t.gameObject.GetComponents<T>()).ToArray();
     }
 
@@ -423,7 +423,7 @@ namespace UnityEngine
     {
         internal readonly MonoBehaviour owner;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-        internal bool stopped, done, endOfFrame, fixedStep;
+        internal bool stopped, done, endOfFrame;
         internal double waitUntil = double.NegativeInfinity;
         internal int stepsThisFrame = -1;
         internal Coroutine waitFor;
