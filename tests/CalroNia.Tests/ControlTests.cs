@@ -1,3 +1,4 @@
+using System;
 using CalroNia;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -36,6 +37,11 @@ namespace CalroNia.Tests
             Assert.Equal(other, host.App.Drone.Config.mode);
             device.Set(8, 1f); host.Run(0.1f);
             Assert.Equal(before, host.App.Drone.Config.mode);
+
+            // The diagnostics carry the learnt profile with the binding.
+            string diagnostics = System.IO.File.ReadAllText(radio.ExportDiagnostics());
+            Assert.Contains("\"controlPath\": \"button1\"", diagnostics);
+            Assert.Contains("Oxbot", diagnostics);
             Assert.Empty(EngineLoop.Errors);
         }
 
@@ -89,6 +95,33 @@ namespace CalroNia.Tests
             EngineLoop.Quit();
             Assert.Single(host.App.Recorder.History);
             Assert.Equal(Loc.T("Закрытие приложения"), host.App.Recorder.History[0].outcome);
+        }
+    
+
+        [Fact]
+        public void ThrustTableDrivesThePowertrainAndMalformedTablesAreRefused()
+        {
+            const string Header = "throttle_pct,thrust_g,current_a,rpm,voltage_v\n";
+            ThrustCurve curve = ThrustCurve.ParseCsv("\uFEFF# density_kg_m3=1.225\r\n" + Header +
+                "0,0,0,0,16.8\n25,300,3,9000,16.8\n50,800,10,15000,16.8\n100,2000,30,25000,16.8\n", "bench");
+            Assert.Equal(16.8, curve.referenceVoltage, 3);
+            DroneConfig config = Presets.Drones()[0].Clone();
+            config.thrustCurve = curve;
+            config.Validate();
+            // At the table's voltage and density the thrust is the table's: 800 g at half throttle.
+            MotorPoint half = Powertrain.Evaluate(0.5, 16.8, 1.225, config.motor, config.prop, config.escCurrentA, 25, curve);
+            Assert.Equal(0.8 * Powertrain.G, half.thrustN, 1);
+            MotorPoint charged = Powertrain.Evaluate(0.5, 18.48, 1.225, config.motor, config.prop, config.escCurrentA, 25, curve);
+            Assert.True(charged.thrustN > half.thrustN * 1.15);
+
+            Assert.Throws<FormatException>(() => ThrustCurve.ParseCsv("throttle,thrust\n0,0\n", "x"));
+            Assert.Equal(Loc.T("CSV: нужны пять столбцов."),
+                Assert.Throws<FormatException>(() => ThrustCurve.ParseCsv(Header + "0,0,0,0\n", "x")).Message);
+            Assert.Equal(Loc.T("CSV: десятичный разделитель — точка."),
+                Assert.Throws<FormatException>(() => ThrustCurve.ParseCsv(Header + "0,0,0,0,16;8\n", "x")).Message);
+            Assert.Equal(Loc.T("Используйте измерения при одном напряжении."),
+                Assert.Throws<FormatException>(() => ThrustCurve.ParseCsv(Header + "0,0,0,0,16.8\n50,800,10,15000,12.6\n", "x")).Message);
+            Assert.Throws<ArgumentException>(() => ThrustCurve.ParseCsv(Header, "empty"));
         }
     }
 }
