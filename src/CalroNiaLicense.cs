@@ -1131,6 +1131,10 @@ namespace CalroNia
                 || failure is ArgumentException || failure is XmlException)
             { throw new InvalidDataException("Подпись или содержимое файла недействительны."); }
         }
+        /// <summary>
+        /// The licensing service; the setting CALRONIA_LICENSE_SERVICE points the client at another
+        /// address, such as a service on this machine.
+        /// </summary>
         public static Uri Service() => new Uri(Environment.GetEnvironmentVariable("CALRONIA_LICENSE_SERVICE") is { Length: > 0 } address ? address : "https://license.calronia.example/");
         /// <summary>
         /// Asks the service for a signed status; returns false only when a nonce-matched signed
