@@ -89,6 +89,18 @@ namespace CalroNia.Tests
 
         public string Screen => string.Join("\n", UiHost.ScreenTexts());
 
+        /// <summary>Learns the radio's first four axes as roll, pitch, yaw and throttle by moving each.</summary>
+        public void LearnSticks(HidRadio device)
+        {
+            for (int channel = 0; channel < 4; channel++)
+            {
+                Assert.True(App.Radio.LearnAxis(channel));
+                device.Set(channel, 0.9f); Frame();
+                device.Set(channel, 0f); Frame();
+                Assert.False(App.Radio.Learning);
+            }
+        }
+
         public void Dispose()
         {
             EngineLoop.Clear();

@@ -17,12 +17,7 @@ namespace CalroNia.Tests
             var device = new HidRadio();
             InputSystem.AddDevice(device);
             host.Frame();
-            for (int channel = 0; channel < 4; channel++)
-            {
-                Assert.True(radio.LearnAxis(channel));
-                device.Set(channel, 0.9f); host.Frame();
-                device.Set(channel, 0f); host.Frame();
-            }
+            host.LearnSticks(device);
             device.Set(3, -1f);
             radio.SetBinding(RadioAction.FlightMode, "button1");
             host.App.SetMenuOpen(false);

@@ -57,13 +57,7 @@ namespace CalroNia.Tests
             Assert.True(radio.Connected);
             Assert.Equal(InputKind.UsbRadio, radio.Source);
             Assert.False(radio.Command.valid);
-            for (int channel = 0; channel < 4; channel++)
-            {
-                Assert.True(radio.LearnAxis(channel));
-                device.Set(channel, 0.9f); host.Frame();
-                device.Set(channel, 0f); host.Frame();
-                Assert.False(radio.Learning);
-            }
+            host.LearnSticks(device);
             device.Set(3, -1f);
             host.Run(1f);
             Assert.True(radio.Command.valid);
