@@ -328,16 +328,11 @@ namespace UnityEngine
             Advance(c);
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner)
-        {
-            foreach (Coroutine c in coroutines.Where(x => x.owner == owner)) c.stopped = true;
-        }
-
         static void RunCoroutines(bool endOfFrame)
         {
             foreach (Coroutine c in coroutines.ToList())
             {
-                if (c.done || c.stopped || c.endOfFrame != endOfFrame) continue;
+                if (c.done || c.endOfFrame != endOfFrame) continue;
                 if (!endOfFrame && c.stepsThisFrame == Time.frameCount) continue;
                 if (!c.owner || !c.owner.gameObject.activeInHierarchy) { c.done = true; continue; }
                 if (c.waitFor != null && !c.waitFor.done) continue;
@@ -346,7 +341,7 @@ namespace UnityEngine
                 c.waitFor = null; c.waitOperation = null; c.endOfFrame = false;
                 Advance(c);
             }
-            coroutines.RemoveAll(x => x.done || x.stopped);
+            coroutines.RemoveAll(x => x.done);
         }
 
         static void Advance(Coroutine c)
@@ -354,7 +349,6 @@ namespace UnityEngine
             c.stepsThisFrame = Time.frameCount;
             while (true)
             {
-                if (c.stopped) return;
                 if (c.stack.Count == 0) { c.done = true; return; }
                 IEnumerator top = c.stack.Peek();
                 bool more;

@@ -50,7 +50,6 @@ namespace UnityEngine.InputSystem
     public abstract class InputControl<TValue> : InputControl where TValue : struct
     {
         public abstract TValue ReadUnprocessedValue();
-        public TValue ReadValue() => ReadUnprocessedValue();
     }
 
     public class InputDevice : InputControl
@@ -113,7 +112,7 @@ namespace UnityEngine.InputSystem
         public KeyControl pKey => keys["p"]; public KeyControl rKey => keys["r"]; public KeyControl sKey => keys["s"];
         public KeyControl tKey => keys["t"]; public KeyControl uKey => keys["u"]; public KeyControl vKey => keys["v"];
         public KeyControl wKey => keys["w"]; public KeyControl spaceKey => keys["space"]; public KeyControl escapeKey => keys["escape"];
-        public KeyControl backspaceKey => keys["backspace"]; public KeyControl enterKey => keys["enter"];
+        public KeyControl backspaceKey => keys["backspace"];
         public KeyControl upArrowKey => keys["upArrow"]; public KeyControl downArrowKey => keys["downArrow"];
         public KeyControl leftArrowKey => keys["leftArrow"]; public KeyControl rightArrowKey => keys["rightArrow"];
         public KeyControl leftBracketKey => keys["leftBracket"]; public KeyControl rightBracketKey => keys["rightBracket"];
@@ -268,7 +267,6 @@ namespace UnityEngine.InputSystem.Controls
         int pressedFrame = -1, releasedFrame = -1;
         public bool isPressed => value >= 0.5f;
         public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => releasedFrame == Time.frameCount;
         internal void Set(bool down)
         {
             if (down == isPressed) return;
@@ -291,9 +289,6 @@ namespace UnityEngine.InputSystem.HID
             public int productId;
             public int usage;
             public int usagePage;
-            public int inputReportSize;
-            public int outputReportSize;
-            public int featureReportSize;
         }
     }
 }

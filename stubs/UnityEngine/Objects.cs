@@ -17,7 +17,6 @@ namespace UnityEngine
         internal bool destroyed;
         internal bool destroyQueued;
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
 
         public static implicit operator bool(Object o) => o is not null && !o.destroyed;
         public static bool operator ==(Object a, Object b)
@@ -30,12 +29,9 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !this;
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
         public override string ToString() => name;
-        public int GetInstanceID() => GetHashCode();
 
         public static void Destroy(Object obj) => EngineLoop.QueueDestroy(obj);
         public static void Destroy(Object obj, float delay) => EngineLoop.QueueDestroy(obj);
-        public static void DestroyImmediate(Object obj) => EngineLoop.DestroyNow(obj);
-        public static void DontDestroyOnLoad(Object obj) { }
 
         /// <summary>Copies an asset (meshes and materials are what the code copies).</summary>
         public static T Instantiate<T>(T original) where T : Object
@@ -51,7 +47,6 @@ namespace UnityEngine
         internal virtual void OnDestroyed() { }
     }
 
-    [Flags] public enum HideFlags { None = 0, HideAndDontSave = 61, DontSave = 52 }
 
     public sealed class GameObject : Object
     {
@@ -188,7 +183,6 @@ namespace UnityEngine
     {
         internal bool awoken, started, enabledCalled;
         internal int order;
-        public bool useGUILayout { get; set; } = true;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -196,10 +190,7 @@ namespace UnityEngine
             EngineLoop.StartCoroutine(coroutine);
             return coroutine;
         }
-        public void StopCoroutine(Coroutine coroutine) { if (coroutine != null) coroutine.stopped = true; }
-        public void StopAllCoroutines() => EngineLoop.StopCoroutines(this);
         public void Invoke(string method, float delay) => GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(this, null);
-        public static void print(object message) => Debug.Log(message);
     }
 
     /// <summary>Local and world position, rotation and scale with a parent and ordered children.</summary>
@@ -227,7 +218,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => localPositionValue; set { localPositionValue = value; Moved(); } }
         public Quaternion localRotation { get => localRotationValue; set { localRotationValue = Quaternion.Normalize(value); Moved(); } }
         public Vector3 localScale { get => localScaleValue; set { localScaleValue = value; Moved(); } }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value.x, value.y, value.z); }
 
         /// <summary>Lets a rigid body follow a moved transform.</summary>
         internal virtual void Moved() { }
@@ -273,7 +263,6 @@ namespace UnityEngine
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value.x, value.y, value.z); }
         public Vector3 lossyScale => parentNode == null ? localScaleValue : Vector3.Scale(parentNode.lossyScale, localScaleValue);
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { rotation = r; position = p; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localRotation = r; localPosition = p; }
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -304,10 +293,6 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
 
         public void Rotate(float x, float y, float z, Space space = Space.Self)
         {
@@ -316,7 +301,6 @@ namespace UnityEngine
             else rotation = q * rotation;
         }
         public void Rotate(Vector3 euler, Space space = Space.Self) => Rotate(euler.x, euler.y, euler.z, space);
-        public void Translate(Vector3 d) => position += rotation * d;
         public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
         public void LookAt(Vector3 target, Vector3 worldUp)
         {
@@ -338,11 +322,6 @@ namespace UnityEngine
             if (parentNode != null) { parentNode.children.Remove(this); parentNode.children.Add(this); }
             else { EngineLoop.RemoveRoot(this); EngineLoop.AddRoot(this); }
         }
-        public void SetAsFirstSibling()
-        {
-            if (parentNode != null) { parentNode.children.Remove(this); parentNode.children.Insert(0, this); }
-        }
-        public int GetSiblingIndex() => parentNode == null ? 0 : parentNode.children.IndexOf(this);
         public IEnumerator GetEnumerator() => children.Where(c => !c.destroyed).ToList().GetEnumerator();
 
         internal IEnumerable<Transform> SelfAndDescendants()
@@ -423,7 +402,7 @@ namespace UnityEngine
     {
         internal readonly MonoBehaviour owner;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-        internal bool stopped, done, endOfFrame;
+        internal bool done, endOfFrame;
         internal double waitUntil = double.NegativeInfinity;
         internal int stepsThisFrame = -1;
         internal Coroutine waitFor;
@@ -435,6 +414,5 @@ namespace UnityEngine
     {
         public bool isDone { get; internal set; }
         public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
     }
 }

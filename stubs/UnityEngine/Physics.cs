@@ -81,13 +81,7 @@ namespace UnityEngine
                 default: torque += t; break;
             }
         }
-        public void AddRelativeForce(Vector3 f, ForceMode mode = ForceMode.Force) => AddForce(transform.rotation * f, mode);
-        public void AddRelativeTorque(Vector3 t, ForceMode mode = ForceMode.Force) => AddTorque(transform.rotation * t, mode);
-        public void MovePosition(Vector3 p) => position = p;
-        public void MoveRotation(Quaternion r) => rotation = r;
         public void Sleep() { linearVelocity = Vector3.zero; angularVelocity = Vector3.zero; }
-        public void WakeUp() { }
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
 
         /// <summary>World angular acceleration of a world torque through the principal inertia.</summary>
         internal Vector3 InverseInertia(Vector3 t)
@@ -131,13 +125,12 @@ namespace UnityEngine
         internal int mark;
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public PhysicsMaterial sharedMaterial { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         /// <summary>World box around the collider's shape.</summary>
         public Bounds bounds => Physics.Make(this)?.bounds ?? new Bounds(transform.position, Vector3.zero);
         /// <summary>Enabled, alive and on an active object: only then does it collide or answer queries.</summary>
         internal bool Live => !destroyed && enabled && gameObject.activeInHierarchy;
-        internal float Friction => sharedMaterial != null ? sharedMaterial.dynamicFriction : 0.6f;
+        internal float Friction => 0.6f;
 
         internal override void OnAdded() => Physics.Register(this);
         internal override void OnDestroyed() => Physics.Changed();
@@ -145,7 +138,6 @@ namespace UnityEngine
         internal void Reshape() { cached = null; Physics.Changed(); }
     }
 
-    public class PhysicsMaterial : Object { public float bounciness { get; set; } public float dynamicFriction { get; set; } = .6f; public float staticFriction { get; set; } = .6f; }
 
     public class BoxCollider : Collider
     {
@@ -178,7 +170,6 @@ namespace UnityEngine
     {
         Mesh mesh;
         public Mesh sharedMesh { get => mesh; set { mesh = value; Reshape(); } }
-        public bool convex { get; set; }
     }
 
     public class TerrainCollider : Collider
@@ -224,7 +215,6 @@ namespace UnityEngine
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
         public static SimulationMode simulationMode { get; set; } = SimulationMode.FixedUpdate;
         public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
 
         /// <summary>Side of a broadphase cell in metres; colliders over more than MaxCells cells are kept apart.</summary>
         const float Cell = 8f;
@@ -609,14 +599,6 @@ namespace UnityEngine
             return hits.Count > 0;
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var hits = new RaycastHit[1];
-            bool hit = RaycastNonAlloc(origin, direction, hits, maxDistance, layerMask, queryTriggerInteraction) > 0;
-            hitInfo = hits[0];
-            return hit;
-        }
 
         /// <summary>One hit per collider along the way, nearest first.</summary>
         static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float radius, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
@@ -1148,12 +1130,6 @@ namespace UnityEngine
                         heights[yBase + y, xBase + x] = Mathf.Clamp01(values[y, x]);
             lowest = 1f; highest = 0f;
             foreach (float h in heights) { lowest = Math.Min(lowest, h); highest = Math.Max(highest, h); }
-        }
-        public float[,] GetHeights(int xBase, int yBase, int width, int height)
-        {
-            var result = new float[height, width];
-            for (int y = 0; y < height; y++) for (int x = 0; x < width; x++) result[y, x] = heights[yBase + y, xBase + x];
-            return result;
         }
         public void SetAlphamaps(int x, int y, float[,,] map) => alphamaps = map;
 

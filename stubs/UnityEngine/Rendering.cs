@@ -45,7 +45,6 @@ namespace UnityEngine
             set => projection = value;
         }
         public void ResetProjectionMatrix() => projection = null;
-        public void ResetAspect() => aspectOverride = null;
         public void CopyFrom(Camera other)
         {
             fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane;
@@ -76,7 +75,6 @@ namespace UnityEngine
         public LightShadows shadows { get; set; }
         public float shadowStrength { get; set; } = 1f;
         public float shadowNormalBias { get; set; } = 0.4f;
-        public float shadowBias { get; set; } = 0.05f;
     }
 
     public class Shader : Object
@@ -101,7 +99,6 @@ namespace UnityEngine
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureScale { get => properties.TryGetValue("_MainTex_ST", out object v) ? (Vector2)v : Vector2.one; set => properties["_MainTex_ST"] = value; }
-        public Vector2 mainTextureOffset { get; set; }
         public bool enableInstancing { get; set; }
         public int renderQueue { get; set; } = 2000;
         public void SetColor(string property, Color value) => properties[property] = value;
@@ -111,10 +108,7 @@ namespace UnityEngine
         public void SetInt(string property, int value) => properties[property] = (float)value;
         public void SetTexture(string property, Texture value) => properties[property] = value;
         public Texture GetTexture(string property) => properties.TryGetValue(property, out object v) ? v as Texture : null;
-        public bool HasProperty(string property) => true;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public class Renderer : Component
@@ -126,9 +120,7 @@ namespace UnityEngine
         public Material sharedMaterial { get => materials.Length > 0 ? materials[0] : null; set => materials = new[] { value }; }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] sharedMaterials { get => (Material[])materials.Clone(); set => materials = value ?? new Material[0]; }
-        public Material[] materialsArray => materials;
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         /// <summary>World-space box around the mesh (or the object's point when it has none).</summary>
         public virtual Bounds bounds
         {
@@ -158,10 +150,7 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool useWorldSpace { get; set; } = true;
         public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
-        public void SetPositions(Vector3[] positions) { points = (Vector3[])positions.Clone(); }
     }
 
     public struct CombineInstance
@@ -198,7 +187,6 @@ namespace UnityEngine
             get => subMeshes.Count;
             set { while (subMeshes.Count < value) subMeshes.Add(new int[0]); while (subMeshes.Count > value && value > 0) subMeshes.RemoveAt(subMeshes.Count - 1); }
         }
-        public int[] GetTriangles(int subMesh) => (int[])subMeshes[subMesh].Clone();
         public void SetTriangles(List<int> indices, int subMesh) => SetTriangles(indices.ToArray(), subMesh);
         public void SetTriangles(int[] indices, int subMesh)
         {
@@ -208,7 +196,6 @@ namespace UnityEngine
         public void SetVertices(List<Vector3> list) => vertices = list.ToArray();
         public void SetNormals(List<Vector3> list) => normals = list.ToArray();
         public void SetUVs(int channel, List<Vector2> list) { if (channel == 0) uv = list.ToArray(); }
-        public void SetColors(List<Color> list) => colors = list.ToArray();
         public void Clear()
         {
             vertexArray = new Vector3[0]; normalArray = new Vector3[0]; uvArray = new Vector2[0]; colorArray = new Color[0];
@@ -233,9 +220,7 @@ namespace UnityEngine
                 }
             normalArray = sum.Select(n => n.normalized).ToArray();
         }
-        public void RecalculateTangents() { }
         public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
-        public void MarkDynamic() { }
 
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes = true, bool useMatrices = true)
         {
@@ -375,14 +360,9 @@ namespace UnityEngine
             pixels = new Color32[width * height];
         }
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-        public void SetPixels(Color[] colors) { for (int i = 0; i < Math.Min(colors.Length, pixels.Length); i++) pixels[i] = colors[i]; }
-        public Color[] GetPixels() => pixels.Select(p => (Color)p).ToArray();
-        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
         public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
-        public bool Reinitialize(int w, int h) { width = w; height = h; pixels = new Color32[w * h]; return true; }
 
         /// <summary>Copies pixels of the active render texture (blank, as nothing is drawn) into this texture.</summary>
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
@@ -463,8 +443,6 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get; private set; }
         public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format = RenderTextureFormat.Default)
         {
             this.width = width; this.height = height; this.depth = depth; this.format = format;
@@ -501,7 +479,6 @@ namespace UnityEngine
         public static Font CreateDynamicFontFromOSFont(string[] fontNames, int size) =>
             new Font(fontNames.FirstOrDefault() ?? "Sans", c => true);
         public static Font CreateDynamicFontFromOSFont(string fontName, int size) => CreateDynamicFontFromOSFont(new[] { fontName }, size);
-        public static string[] GetOSInstalledFontNames() => new[] { "Sans" };
     }
 
     public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
@@ -518,8 +495,6 @@ namespace UnityEngine
         public static Color ambientSkyColor { get; set; }
         public static Color ambientEquatorColor { get; set; }
         public static Color ambientGroundColor { get; set; }
-        public static Color ambientLight { get; set; }
-        public static float ambientIntensity { get; set; } = 1f;
     }
 
     public enum ShadowQuality { Disable, HardOnly, All }
@@ -536,7 +511,6 @@ namespace UnityEngine
         public static int pixelLightCount { get; set; } = 4;
         public static int vSyncCount { get; set; } = 1;
         public static AnisotropicFiltering anisotropicFiltering { get; set; }
-        public static float lodBias { get; set; } = 1f;
     }
 
     public class ParticleSystem : Component

@@ -22,15 +22,10 @@ namespace UnityEngine
         public static int frameCount { get; private set; }
         public static float deltaTime => inFixedStep ? fixedDeltaTime : delta;
         public static float unscaledDeltaTime => unscaledDelta;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float time => (float)(inFixedStep ? fixedTimeDouble : timeDouble);
-        public static double timeAsDouble => inFixedStep ? fixedTimeDouble : timeDouble;
-        public static float fixedTime => (float)fixedTimeDouble;
-        public static float unscaledTime => (float)unscaledTimeDouble;
         public static double unscaledTimeAsDouble => unscaledTimeDouble;
         public static float realtimeSinceStartup => (float)EngineLoop.RealTime;
         public static double realtimeSinceStartupAsDouble => EngineLoop.RealTime;
-        public static float smoothDeltaTime => delta;
 
         internal static void Reset()
         {
@@ -58,7 +53,6 @@ namespace UnityEngine
         public static string dataPath { get; internal set; } = "";
         public static string persistentDataPath { get; internal set; } = "";
         public static string streamingAssetsPath { get; internal set; } = "";
-        public static string temporaryCachePath => Path.GetTempPath();
         public static bool isBatchMode { get; internal set; }
         public static bool isEditor => false;
         public static bool isPlaying => true;
@@ -67,8 +61,6 @@ namespace UnityEngine
         public static int targetFrameRate { get; set; } = -1;
         public static string version => "1.0";
         public static string unityVersion => "6000.0 (stand-in)";
-        public static string productName => "CalroNia";
-        public static string companyName => "CalroNia";
         /// <summary>Hands the address to the desktop; the stand-in logs it and keeps it for the host.</summary>
         public static void OpenURL(string url)
         {
@@ -79,16 +71,12 @@ namespace UnityEngine
         public static void Quit(int exitCode) => Quit();
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
 
     public static class Debug
     {
         public static void Log(object message) => EngineLoop.Write(Convert.ToString(message, CultureInfo.InvariantCulture));
         public static void LogWarning(object message) => EngineLoop.Write("Warning: " + Convert.ToString(message, CultureInfo.InvariantCulture));
-        public static void LogError(object message) => EngineLoop.Write("Error: " + Convert.ToString(message, CultureInfo.InvariantCulture));
         public static void LogException(Exception error) => EngineLoop.Write("Exception: " + error);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(CultureInfo.InvariantCulture, format, args));
-        public static void DrawLine(Vector3 a, Vector3 b, Color color) { }
         public static void Assert(bool condition) { }
     }
 
@@ -140,7 +128,6 @@ namespace UnityEngine
 
         public static bool HasKey(string key) => values.ContainsKey(key);
         public static void DeleteKey(string key) => values.Remove(key);
-        public static void DeleteAll() => values.Clear();
         public static int GetInt(string key) => GetInt(key, 0);
         public static int GetInt(string key, int defaultValue) => values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
         public static float GetFloat(string key, float defaultValue = 0f) => values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
@@ -171,9 +158,6 @@ namespace UnityEngine
             Application.isBatchMode ? UnityEngine.Rendering.GraphicsDeviceType.Null : UnityEngine.Rendering.GraphicsDeviceType.OpenGLCore;
         public static int maxTextureSize => 16384;
         public static bool supports32bitsIndexBuffer => true;
-        public static string operatingSystem => Environment.OSVersion.ToString();
-        public static string deviceName => Environment.MachineName;
-        public static int processorCount => Environment.ProcessorCount;
     }
 
     public static class GUIUtility
@@ -206,12 +190,10 @@ namespace UnityEngine
         static ulong nextHandle;
         public static Vector2Int mainWindowPosition { get; private set; }
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-        public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
         public static int width => fullScreenMode == FullScreenMode.FullScreenWindow || fullScreenMode == FullScreenMode.ExclusiveFullScreen || fullScreenMode == FullScreenMode.MaximizedWindow
             ? (displays.Count > 0 ? displays[windowDisplay].width : windowWidth) : windowWidth;
         public static int height => fullScreenMode == FullScreenMode.FullScreenWindow || fullScreenMode == FullScreenMode.ExclusiveFullScreen || fullScreenMode == FullScreenMode.MaximizedWindow
             ? (displays.Count > 0 ? displays[windowDisplay].height : windowHeight) : windowHeight;
-        public static float dpi => 96f;
         public static DisplayInfo mainWindowDisplayInfo => displays.Count > 0 ? displays[windowDisplay] : default;
 
         internal static void ResetState()
@@ -270,7 +252,6 @@ namespace UnityEngine
         public static T Load<T>(string path) where T : Object => null;
         public static T GetBuiltinResource<T>(string path) where T : Object =>
             typeof(T) == typeof(Font) ? (T)(Object)new Font(path) : null;
-        public static void UnloadUnusedAssets() { }
     }
 }
 

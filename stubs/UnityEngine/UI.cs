@@ -76,13 +76,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            Vector2 ps = ParentSize;
-            if (axis == Axis.Horizontal) sizeDelta = new Vector2(size - ps.x * (anchorMax.x - anchorMin.x), sizeDelta.y);
-            else sizeDelta = new Vector2(sizeDelta.x, size - ps.y * (anchorMax.y - anchorMin.y));
-        }
-        public enum Axis { Horizontal, Vertical }
     }
 
     public class Canvas : Behaviour
@@ -231,7 +224,6 @@ namespace UnityEngine.EventSystems
         static EventSystem currentSystem;
         public static EventSystem current { get => currentSystem ? currentSystem : null; set => currentSystem = value; }
         public GameObject currentSelectedGameObject { get; private set; }
-        public bool alreadySelecting => false;
         void OnEnable() { if (current == null) current = this; }
         void OnDestroy() { if (ReferenceEquals(currentSystem, this)) currentSystem = null; }
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
@@ -271,7 +263,6 @@ namespace UnityEngine.UI
         internal readonly List<Color32> colors = new List<Color32>();
         internal readonly List<int> indices = new List<int>();
         public int currentVertCount => positions.Count;
-        public int currentIndexCount => indices.Count;
         public void Clear() { positions.Clear(); colors.Clear(); indices.Clear(); }
         public void AddVert(Vector3 position, Color32 color, Vector2 uv0) { positions.Add(position); colors.Add(color); }
         public void AddTriangle(int a, int b, int c) { indices.Add(a); indices.Add(b); indices.Add(c); }
@@ -292,8 +283,6 @@ namespace UnityEngine.UI
 
         internal override void OnAdded() => SetVerticesDirty();
         public virtual void SetVerticesDirty() => dirty.Add(this);
-        public virtual void SetAllDirty() => SetVerticesDirty();
-        public virtual void SetMaterialDirty() { }
         protected virtual void OnPopulateMesh(VertexHelper vh) => vh.Clear();
 
         internal static void RebuildDirty()
@@ -311,26 +300,18 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
     {
-        public Sprite sprite { get; set; }
-        public bool preserveAspect { get; set; }
     }
 
-    public class Sprite : Object { }
 
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0, 0, 1, 1);
     }
 
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
 
     public class Text : MaskableGraphic
     {
@@ -338,17 +319,13 @@ namespace UnityEngine.UI
         public virtual string text { get => value; set { this.value = value ?? ""; SetVerticesDirty(); } }
         public Font font { get; set; }
         public int fontSize { get; set; } = 14;
-        public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool supportRichText { get; set; } = true;
         public bool resizeTextForBestFit { get; set; }
         public int resizeTextMinSize { get; set; } = 10;
         public int resizeTextMaxSize { get; set; } = 40;
         public float lineSpacing { get; set; } = 1f;
-        public HorizontalWrapMode horizontalOverflow { get; set; }
-        public VerticalWrapMode verticalOverflow { get; set; }
         public float pixelsPerUnit => canvas != null ? canvas.scaleFactor : 1f;
-        public float preferredHeight => new TextGenerator().GetPreferredHeight(text, GetGenerationSettings(new Vector2(rectTransform.rect.width, 0)));
         public TextGenerationSettings GetGenerationSettings(Vector2 extents) =>
             new TextGenerationSettings { generationExtents = extents, fontSize = fontSize, scaleFactor = pixelsPerUnit, lineSpacing = lineSpacing, font = font };
     }
@@ -419,16 +396,12 @@ namespace UnityEngine.UI
         public LineType lineType { get; set; }
         public int characterLimit { get; set; }
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
         public bool readOnly { get; set; }
         public Text textComponent { get => textView; set { textView = value; Show(); } }
         public Graphic placeholder { get => placeholderView; set { placeholderView = value; Show(); } }
         public bool isFocused => EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject;
         public string text { get => value; set => SetText(value, true); }
         public void SetTextWithoutNotify(string input) => SetText(input, false);
-        public void ActivateInputField() => Select();
-        public void DeactivateInputField() { }
 
         void SetText(string input, bool notify)
         {
@@ -487,9 +460,7 @@ namespace UnityEngine.UI
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
-        public float scrollSensitivity { get; set; } = 1f;
         public float verticalNormalizedPosition { get; set; } = 1f;
-        public float horizontalNormalizedPosition { get; set; }
     }
 
     public class AspectRatioFitter : UIBehaviour
@@ -525,7 +496,5 @@ namespace UnityEngine
                 lines += Math.Max(1, (paragraph.Length + perLine - 1) / perLine);
             return lines * size * 1.15f * Math.Max(0.1f, settings.lineSpacing);
         }
-        public float GetPreferredWidth(string text, TextGenerationSettings settings) =>
-            (text ?? "").Split('\n').Max(l => l.Length) * Math.Max(1, settings.fontSize) * 0.5f * (settings.scaleFactor <= 0 ? 1f : settings.scaleFactor);
     }
 }
