@@ -513,6 +513,7 @@ namespace UnityEngine
         public static AnisotropicFiltering anisotropicFiltering { get; set; }
     }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public class ParticleSystem : Component
     {
         public MainModule main => new MainModule();

@@ -141,6 +141,31 @@ namespace CalroNia.Tests
         }
 
         [Fact]
+        public void RainyIndustrialSiteIsBuiltBehindTheCheck()
+        {
+            using var host = new AppHost();
+            host.Click("Условия");
+            host.Click("Промзона");
+            host.Click("дождь");
+            var draft = (EnvironmentConfig)typeof(LabUI).GetField("environment", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(host.App.UI);
+            host.Click("Применить условия");
+            Assert.True(host.App.ActivationOpen);
+            host.Click("Вернуться в демо");
+            // ConfigureEnvironment's own steps after its licence check, on the tab's draft.
+            draft.Validate();
+            typeof(CalroNiaBootstrap).GetProperty("Environment").SetValue(host.App, draft.Clone());
+            host.App.ApplyMissionSetup(host.App.Configuration, host.App.Environment);
+            host.Frame();
+            Assert.Empty(EngineLoop.Errors);
+            Assert.Equal(SiteKind.Industrial, host.App.Environment.site);
+            Assert.False(host.App.World.HasCivilDistrict);
+            Assert.Equal(8, host.App.World.GateCount);
+            ParticleSystem rain = host.App.World.GetComponentsInChildren<ParticleSystem>().Single();
+            Assert.Equal("Local rainfall", rain.name);
+            Assert.Equal(ParticleSystemRenderMode.Stretch, rain.GetComponent<ParticleSystemRenderer>().renderMode);
+        }
+
+        [Fact]
         public void QuadPlaneGoesToCruiseAndBackBehindTheCheck()
         {
             using var host = new AppHost();
