@@ -155,6 +155,7 @@ namespace CalroNia.Tests
             draft.Validate();
             typeof(CalroNiaBootstrap).GetProperty("Environment").SetValue(host.App, draft.Clone());
             host.App.ApplyMissionSetup(host.App.Configuration, host.App.Environment);
+            host.App.UI.RefreshPanel();
             host.Frame();
             Assert.Empty(EngineLoop.Errors);
             Assert.Equal(SiteKind.Industrial, host.App.Environment.site);
