@@ -276,7 +276,8 @@ namespace CalroNia
         /// <summary>
         /// Each course advances the brick column by half a brick, since 0.125 × 4 = 0.5, which
         /// gives a running bond. Mortar is the bottom 8.5% of each course and the first 3.7% of
-        /// each brick. For 6 courses at v = 0.5, row is exactly 3, so the pixel is mortar.
+        /// each brick. For 6 courses at v = 0.5, row is exactly 3, so the pixel is mortar. Each
+        /// brick's shade samples the noise half a cell off the whole numbers, where it is constant.
         /// </summary>
         static Color Masonry(Color color, float u, float v, int courses)
         {
@@ -287,7 +288,7 @@ namespace CalroNia
             return mortar
                 ? color * .79f
                 : color * (.91f + .15f *
-                    Mathf.PerlinNoise(Mathf.Floor(brick), Mathf.Floor(row) + 2f));
+                    Mathf.PerlinNoise(Mathf.Floor(brick) + .5f, Mathf.Floor(row) + 2.5f));
         }
 
         static Color Glass(Color color, float u, float v)

@@ -537,8 +537,8 @@ namespace CalroNia
 
         /// <summary>
         /// The first click only arms it and shows the date seven days from now; the second click
-        /// starts the seven-day renewal. It locks the form directly instead of through
-        /// StartOperation.
+        /// starts the seven-day renewal through StartOperation, which also withdraws an armed
+        /// seven-day request.
         /// </summary>
         private void ExtendOffline()
         {
@@ -550,9 +550,7 @@ namespace CalroNia
                     DateTime.Now.AddDays(7).ToString("g", CultureInfo.CurrentCulture));
                 return;
             }
-            awaitingOfflineConfirmation = false;
-            controls.interactable = false;
-            pending = new CancellationTokenSource();
+            StartOperation();
             _ = Renew(7, pending.Token);
         }
 

@@ -139,11 +139,11 @@ namespace CalroNia
                     table.Add(Unescape(cells[0]), new[] { Unescape(cells[1]), Unescape(cells[2]) });
                 }
             }
-            catch (Exception error) when (error is IOException
+            catch (Exception error) when (error is IOException || error is InvalidDataException
                 || error is UnauthorizedAccessException || error is ArgumentException)
             {
-                // With a missing or unreadable file the table stays empty or partial, and lookups
-                // fall back to Russian.
+                // With a missing or unreadable file, or a malformed row, the table stays empty or
+                // partial, and lookups fall back to Russian.
                 Debug.LogWarning($"CalroNia translation table: {error.Message}");
             }
             return table;

@@ -663,7 +663,8 @@ namespace CalroNia
                     };
                     int index = slice * radii.Length + ring;
                     vertices[index] = new Vector3(direction.x * radius, height, direction.y * radius);
-                    uv[index] = new Vector2(slice * 0.12f, ring * 2f);
+                    // u runs up to the far side and back, so the last slice joins slice 0 without a jump.
+                    uv[index] = new Vector2(Mathf.Min(slice, 144 - slice) * 0.12f, ring * 2f);
                 }
             }
             var indices = new List<int>();

@@ -3,6 +3,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using CalroNia;
 using Xunit;
@@ -67,6 +68,26 @@ namespace CalroNia.Tests
                 Assert.Equal(holes(cells[0]), holes(cells[2]));
             });
             Assert.Empty(rows.GroupBy(cells => cells[0]).Where(key => key.Count() > 1).Select(key => key.Key));
+        }
+
+        [Fact]
+        public void ARowWithAnEmptyColumnKeepsTheRowsBeforeItAndTheRestFallsBackToRussian()
+        {
+            using var host = new AppHost(start: false);
+            string assets = Path.Combine(host.Data, "StreamingAssets");
+            Directory.CreateDirectory(Path.Combine(assets, "Localization"));
+            File.WriteAllText(Path.Combine(assets, "Localization", "interface.tsv"),
+                "Активировать онлайн\tActivate online\t在线激活\nВернуться в демо\t\t返回演示\n");
+            UnityEngine.EngineLoop.Boot(host.Data, assets, Path.Combine(host.Data, "CalroNia_Data"), true, false);
+            var phrases = typeof(Loc).GetField("phrases", BindingFlags.Static | BindingFlags.NonPublic);
+            phrases.SetValue(null, null);
+            try
+            {
+                Loc.Set(UiLanguage.English);
+                Assert.Equal("Activate online", Loc.T("Активировать онлайн"));
+                Assert.Equal("Вернуться в демо", Loc.T("Вернуться в демо"));
+            }
+            finally { phrases.SetValue(null, null); }
         }
 
         [Fact]
