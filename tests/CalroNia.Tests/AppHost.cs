@@ -60,6 +60,7 @@ namespace CalroNia.Tests
         static void ResetStatics()
         {
             typeof(Loc).GetField("language", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            typeof(Loc).GetField("phrases", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         }
 
         public void Frame(float delta = Delta) => EngineLoop.Frame(delta);

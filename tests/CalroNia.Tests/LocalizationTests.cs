@@ -3,7 +3,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using CalroNia;
 using Xunit;
@@ -79,15 +78,9 @@ namespace CalroNia.Tests
             File.WriteAllText(Path.Combine(assets, "Localization", "interface.tsv"),
                 "Активировать онлайн\tActivate online\t在线激活\nВернуться в демо\t\t返回演示\n");
             UnityEngine.EngineLoop.Boot(host.Data, assets, Path.Combine(host.Data, "CalroNia_Data"), true, false);
-            var phrases = typeof(Loc).GetField("phrases", BindingFlags.Static | BindingFlags.NonPublic);
-            phrases.SetValue(null, null);
-            try
-            {
-                Loc.Set(UiLanguage.English);
-                Assert.Equal("Activate online", Loc.T("Активировать онлайн"));
-                Assert.Equal("Вернуться в демо", Loc.T("Вернуться в демо"));
-            }
-            finally { phrases.SetValue(null, null); }
+            Loc.Set(UiLanguage.English);
+            Assert.Equal("Activate online", Loc.T("Активировать онлайн"));
+            Assert.Equal("Вернуться в демо", Loc.T("Вернуться в демо"));
         }
 
         [Fact]
