@@ -1,8 +1,8 @@
 /*
  * Builds the lab's menu, the flight HUD and the notices in code on one overlay canvas, and joins
- * each control to one call of the simulator. Initialize draws the canvas through LicenseScreen's
- * Rect and Paint and its own At, TextInside, Label, Field, Entry, Number, Check and Button
- * helpers: behind everything the
+ * each control to one call of the simulator. Initialize draws the canvas in LicenseScreen's colours
+ * through its Rect and Paint and LabUI's own At, TextInside, Label, Field, Entry, Number, Check and
+ * Button helpers: behind everything the
  * RawImage that shows the flight camera's reduced-resolution output, then the HUD, the menu with
  * its eight tab buttons, and the notice lines on top. The open tab is destroyed and built again
  * from the current state by RefreshPanel; the HUD and the live values of the radio, firmware and
@@ -27,11 +27,6 @@ namespace CalroNia
     /// </summary>
     public sealed class LabUI : MonoBehaviour
     {
-        private static readonly Color Ink = new(.045f, .075f, .105f);
-        private static readonly Color Card = new(.09f, .135f, .175f);
-        private static readonly Color Muted = new(.68f, .75f, .78f);
-        private static readonly Color Accent = new(.73f, .94f, .37f);
-        private static readonly Color Error = new(1f, .68f, .58f);
         /// <summary>
         /// Seconds of unscaled time a notice stays; at most three are shown, newest last.
         /// </summary>

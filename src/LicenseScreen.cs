@@ -31,11 +31,11 @@ namespace CalroNia
         /// Ink fills the backdrop, fields and plain buttons, and is the text colour on highlighted
         /// buttons; Accent fills highlighted buttons and marks the signed-in state.
         /// </summary>
-        private static readonly Color Ink = new(.045f, .075f, .105f);
-        private static readonly Color Card = new(.09f, .135f, .175f);
-        private static readonly Color Muted = new(.68f, .75f, .78f);
-        private static readonly Color Accent = new(.73f, .94f, .37f);
-        private static readonly Color Error = new(1f, .68f, .58f);
+        internal static readonly Color Ink = new(.045f, .075f, .105f);
+        internal static readonly Color Card = new(.09f, .135f, .175f);
+        internal static readonly Color Muted = new(.68f, .75f, .78f);
+        internal static readonly Color Accent = new(.73f, .94f, .37f);
+        internal static readonly Color Error = new(1f, .68f, .58f);
         /// <summary>
         /// May be null; the form then stays locked, and Try and the other action guards return
         /// before any call on it.
