@@ -25,7 +25,6 @@ namespace UnityEngine
         static readonly Dictionary<Type, Dictionary<string, MethodInfo>> messages = new Dictionary<Type, Dictionary<string, MethodInfo>>();
         static readonly MainThreadContext context = new MainThreadContext();
         static readonly Stopwatch clock = new Stopwatch();
-        static int created;
 
         /// <summary>Every line the engine and the code logged, in order.</summary>
         public static readonly List<string> Log = new List<string>();
@@ -173,7 +172,6 @@ namespace UnityEngine
             b.order = b.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
             int index = behaviours.FindIndex(x => x.order > b.order);
             if (index < 0) behaviours.Add(b); else behaviours.Insert(index, b);
-            created++;
             if (b.gameObject.activeInHierarchy) Wake(b);
         }
 

@@ -324,12 +324,7 @@ namespace UnityEngine
         }
         public IEnumerator GetEnumerator() => children.Where(c => !c.destroyed).ToList().GetEnumerator();
 
-        internal IEnumerable<Transform> SelfAndDescendants()
-        {
-            yield return this;
-            foreach (Transform child in children.ToList())
-                foreach (Transform t in child.SelfAndDescendants()) yield return t;
-        }
+        internal IEnumerable<Transform> SelfAndDescendants() => SearchedChildren(true);
         /// <summary>This object, searched whatever its state, then its children depth first, leaving out inactive children and what is under them.</summary>
         IEnumerable<Transform> SearchedChildren(bool includeInactive)
         {

@@ -182,7 +182,6 @@ namespace UnityEngine
     {
         public Vector3 point { get; internal set; }
         public Vector3 normal { get; internal set; }
-        public Collider thisCollider { get; internal set; }
         public Collider otherCollider { get; internal set; }
         public float separation { get; internal set; }
     }
@@ -253,7 +252,7 @@ namespace UnityEngine
             public Vector3 point, normal, arm;
             public float separation, mass, friction, normalImpulse, pushImpulse;
             public Vector3 frictionImpulse;
-            public Collider mine, other;
+            public Collider other;
         }
 
         internal static void ResetState()
@@ -393,7 +392,7 @@ namespace UnityEngine
                     shape.Near(s.center, reach, near);
                     foreach (SurfacePoint t in near)
                     {
-                        var c = new Contact { normal = t.normal, point = t.point, separation = t.distance - s.radius, mine = s.collider, other = other };
+                        var c = new Contact { normal = t.normal, point = t.point, separation = t.distance - s.radius, other = other };
                         c.arm = s.center - t.normal * s.radius - com;
                         Vector3 rn = Vector3.Cross(c.arm, c.normal);
                         c.mass = invM + Vector3.Dot(rn, Turn(rn));
@@ -459,7 +458,7 @@ namespace UnityEngine
                 pending.Add((body.gameObject, new Collision
                 {
                     relativeVelocity = -approach, collider = group.Key, impulse = impulse,
-                    contacts = group.Select(c => new ContactPoint { point = c.point, normal = c.normal, thisCollider = c.mine, otherCollider = c.other, separation = c.separation }).ToArray()
+                    contacts = group.Select(c => new ContactPoint { point = c.point, normal = c.normal, otherCollider = c.other, separation = c.separation }).ToArray()
                 }));
             }
             touching[body] = now;

@@ -380,12 +380,11 @@ namespace UnityEngine
                 }
         }
 
-        internal bool Components(out StbImageWriteSharp.ColorComponents components, out int channels)
+        void Components(out StbImageWriteSharp.ColorComponents components, out int channels)
         {
             bool alpha = format != TextureFormat.RGB24;
             components = alpha ? StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha : StbImageWriteSharp.ColorComponents.RedGreenBlue;
             channels = alpha ? 4 : 3;
-            return alpha;
         }
 
         /// <summary>Rows top-down for the encoders.</summary>

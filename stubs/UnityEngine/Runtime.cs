@@ -190,10 +190,10 @@ namespace UnityEngine
         static ulong nextHandle;
         public static Vector2Int mainWindowPosition { get; private set; }
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-        public static int width => fullScreenMode == FullScreenMode.FullScreenWindow || fullScreenMode == FullScreenMode.ExclusiveFullScreen || fullScreenMode == FullScreenMode.MaximizedWindow
-            ? (displays.Count > 0 ? displays[windowDisplay].width : windowWidth) : windowWidth;
-        public static int height => fullScreenMode == FullScreenMode.FullScreenWindow || fullScreenMode == FullScreenMode.ExclusiveFullScreen || fullScreenMode == FullScreenMode.MaximizedWindow
-            ? (displays.Count > 0 ? displays[windowDisplay].height : windowHeight) : windowHeight;
+        /// <summary>Every mode but Windowed fills the monitor the window is on.</summary>
+        static bool Filled => fullScreenMode != FullScreenMode.Windowed && displays.Count > 0;
+        public static int width => Filled ? displays[windowDisplay].width : windowWidth;
+        public static int height => Filled ? displays[windowDisplay].height : windowHeight;
         public static DisplayInfo mainWindowDisplayInfo => displays.Count > 0 ? displays[windowDisplay] : default;
 
         internal static void ResetState()

@@ -110,7 +110,7 @@ namespace UnityEngine
             c.GetComponentsInParentAll<Canvas>().All(x => x.enabled) && Groups(c).All(g => g.alpha > 0f);
 
         /// <summary>The enabled canvas groups that rule the component, nearest first, up to one that ignores its parents.</summary>
-        static IEnumerable<CanvasGroup> Groups(Component c)
+        internal static IEnumerable<CanvasGroup> Groups(Component c)
         {
             for (Transform t = c.transform; t != null; t = t.parent)
                 foreach (CanvasGroup group in t.gameObject.GetComponents<CanvasGroup>())
@@ -140,14 +140,12 @@ namespace UnityEngine
             Ordered<Text>().Where(t => Shown(t) && !string.IsNullOrWhiteSpace(t.text)).Select(t => t.text).ToList();
 
         /// <summary>The active, interactable button whose label contains the text (the last one drawn, on top).</summary>
-        public static Button FindButton(string label) =>
-            Drawn<Button>().Where(b => Pointable(b) && b.IsInteractable() &&
-                b.GetComponentsInChildren<Text>().Any(t => t.enabled && t.text != null && t.text.Contains(label, StringComparison.OrdinalIgnoreCase)))
-                .LastOrDefault();
+        public static Button FindButton(string label) => FindLabelled<Button>(label);
 
-        public static Toggle FindToggle(string label) =>
-            Drawn<Toggle>().Where(b => Pointable(b) && b.IsInteractable() &&
-                b.GetComponentsInChildren<Text>().Any(t => t.text != null && t.text.Contains(label, StringComparison.OrdinalIgnoreCase)))
+        /// <summary>As FindButton, for any kind of control with a text label.</summary>
+        static T FindLabelled<T>(string label) where T : Selectable =>
+            Drawn<T>().Where(b => Pointable(b) && b.IsInteractable() &&
+                b.GetComponentsInChildren<Text>().Any(t => t.enabled && t.text != null && t.text.Contains(label, StringComparison.OrdinalIgnoreCase)))
                 .LastOrDefault();
 
         public static InputField FindField(string placeholder) =>
@@ -159,7 +157,7 @@ namespace UnityEngine
         {
             Button button = FindButton(label);
             if (button != null) { EventSystem.current?.SetSelectedGameObject(button.gameObject); Handle(button.Press); return true; }
-            Toggle toggle = FindToggle(label);
+            Toggle toggle = FindLabelled<Toggle>(label);
             if (toggle != null) { EventSystem.current?.SetSelectedGameObject(toggle.gameObject); Handle(() => toggle.isOn = !toggle.isOn); return true; }
             InputField field = FindField(label);
             if (field != null) { EventSystem.current?.SetSelectedGameObject(field.gameObject); return true; }
@@ -336,18 +334,7 @@ namespace UnityEngine.UI
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
         /// <summary>Interactable itself and under every canvas group above it.</summary>
-        public bool IsInteractable()
-        {
-            if (!interactable) return false;
-            for (Transform t = transform; t != null; t = t.parent)
-                foreach (CanvasGroup group in t.gameObject.GetComponents<CanvasGroup>())
-                {
-                    if (!group.enabled) continue;
-                    if (!group.interactable) return false;
-                    if (group.ignoreParentGroups) return true;
-                }
-            return true;
-        }
+        public bool IsInteractable() => interactable && UiHost.Groups(this).All(group => group.interactable);
         public virtual void Select() => EventSystem.current?.SetSelectedGameObject(gameObject);
     }
 
