@@ -1083,9 +1083,9 @@ namespace CalroNia
             double low = 0, high = 1;
             for (int iteration = 0; iteration < 20; iteration++)
             {
-                double rpm = (low + high) * .5;
-                double thrust = Powertrain.Evaluate(rpm, Drone.VoltageV, density, Configuration.motor, Configuration.prop, Configuration.escCurrentA, 25d, Configuration.thrustCurve).thrustN;
-                if (thrust < requiredThrust) low = rpm; else high = rpm;
+                double duty = (low + high) * .5;
+                double thrust = Powertrain.Evaluate(duty, Drone.VoltageV, density, Configuration.motor, Configuration.prop, Configuration.escCurrentA, 25d, Configuration.thrustCurve).thrustN;
+                if (thrust < requiredThrust) low = duty; else high = duty;
             }
             float throttle = (float)((low + high) * .5);
             // The throttle step test adds 0.15 from 8 to 10 seconds, clamped to 1.

@@ -321,11 +321,11 @@ namespace CalroNia
             // Bisects duty in 0…1 for the point where total thrust, after the coaxial factor,
             // equals the weight. This assumes thrust rises with duty. 28 halvings narrow the range
             // to about 4e-9. If thrust never suffices, the result approaches full throttle.
-            for (int i = 0; i < 28; i++) { double m = (lo + hi) / 2; if (PointAt(m, out double unused).thrustN * c.rotorCount * c.CoaxialThrustFactor < c.MassKg * 9.80665) lo = m; else hi = m; }
+            for (int i = 0; i < 28; i++) { double m = (lo + hi) / 2; if (PointAt(m, out double unused).thrustN * c.rotorCount * c.CoaxialThrustFactor < c.MassKg * Powertrain.G) lo = m; else hi = m; }
             double h = (lo + hi) / 2, current = PointAt(h, out double packV) .currentA * c.rotorCount + Powertrain.AvionicsCurrent(packV);
             // Endurance uses 80 % of capacity. Example: 1300 mAh at 20 A gives 1.3 × 0.8 / 20 × 60
             // = 3.12 min.
-            return new Estimate { massKg = c.MassKg, maxThrustN = tm.thrustN * c.rotorCount * c.CoaxialThrustFactor, thrustWeight = tm.thrustN * c.rotorCount * c.CoaxialThrustFactor / (c.MassKg * 9.80665), hoverThrottle = h, hoverCurrentA = current, enduranceMin = c.capacityMah * .001 * .8 / current * 60, density = rho };
+            return new Estimate { massKg = c.MassKg, maxThrustN = tm.thrustN * c.rotorCount * c.CoaxialThrustFactor, thrustWeight = tm.thrustN * c.rotorCount * c.CoaxialThrustFactor / (c.MassKg * Powertrain.G), hoverThrottle = h, hoverCurrentA = current, enduranceMin = c.capacityMah * .001 * .8 / current * 60, density = rho };
         }
     }
     public static class Presets
@@ -355,7 +355,7 @@ namespace CalroNia
                 {80,9170,39.5,5653},{90,10285,48.4,5963},{100,11315,60.4,6198}
             };
             // Example: the 40 % row becomes throttle 0.40 and 2645 × 9.80665 / 1000 ≈ 25.94 N.
-            for (int i = 0; i < data.GetLength(0); i++) c.samples.Add(new ThrustSample(data[i, 0] / 100, data[i, 1] * 9.80665 / 1000, data[i, 2], data[i, 3]));
+            for (int i = 0; i < data.GetLength(0); i++) c.samples.Add(new ThrustSample(data[i, 0] / 100, data[i, 1] * Powertrain.G / 1000, data[i, 2], data[i, 3]));
             return c;
         }
         /// <summary>

@@ -41,7 +41,7 @@ namespace CalroNia
         /// Running sum of squared altitude errors from the 3 m hover target; with steadySamples it
         /// yields hoverRmsM.
         /// </summary>
-        double altitudeSum;
+        double squaredErrorSum;
         int steadySamples;
 
         public void Begin(Multirotor drone, string scenario, RadioInput radio = null, FirmwareSession firmware = null, string missionId = "")
@@ -57,7 +57,7 @@ namespace CalroNia
             // Seeding from the current position keeps the first distance step from measuring
             // against the previous flight's last position.
             lastPosition = drone.Body.position;
-            altitudeSum = 0;
+            squaredErrorSum = 0;
             steadySamples = 0;
             if (firmware != null && firmware.Active)
             {
@@ -148,9 +148,9 @@ namespace CalroNia
             // samples, and an RMS of 0.5 m.
             if (d.Elapsed > 10 && Current.inputSource == "Automated")
             {
-                altitudeSum += Math.Pow(s.altitudeAGL - 3, 2);
+                squaredErrorSum += Math.Pow(s.altitudeAGL - 3, 2);
                 steadySamples++;
-                Current.hoverRmsM = (float)Math.Sqrt(altitudeSum / steadySamples);
+                Current.hoverRmsM = (float)Math.Sqrt(squaredErrorSum / steadySamples);
             }
         }
 

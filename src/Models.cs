@@ -175,7 +175,7 @@ namespace CalroNia
             double kt = 60.0 / (motor.kv * Math.PI * 2);
             // Supply current comes from the power balance: shaft, copper and iron power divided by
             // V·EscEfficiency.
-            double CurrentAt(double omega) { double equivalent = qCoeff * omega * omega; double equivalentCurrent = equivalent / kt + motor.noLoadCurrentA; return (equivalent * omega + equivalentCurrent * equivalentCurrent * resistance + motor.noLoadCurrentA * kt * omega) / (voltage * EscEfficiency); }
+            double CurrentAt(double omega) { double torque = qCoeff * omega * omega; double equivalentCurrent = torque / kt + motor.noLoadCurrentA; return (torque * omega + equivalentCurrent * equivalentCurrent * resistance + motor.noLoadCurrentA * kt * omega) / (voltage * EscEfficiency); }
             if (curve != null && curve.samples.Count >= 3)
             {
                 // Charging a 22.2 V table at 25.2 V scales RPM by 1.135 and current and thrust by
@@ -183,47 +183,47 @@ namespace CalroNia
                 double voltageScale = voltage / curve.referenceVoltage, densityScale = rho / curve.referenceDensity, currentScale = voltageScale * voltageScale * densityScale;
                 // Below this anchor duty, shaft power is extrapolated rather than taken from the
                 // table.
-                double defaultAnchorDuty = Math.Max(curve.minimumMeasuredThrottle, curve.samples[1].throttle);
+                double anchorDuty = Math.Max(curve.minimumMeasuredThrottle, curve.samples[1].throttle);
                 MotorPoint AtDuty(double command)
                 {
                     if (command < 1e-4) return new MotorPoint();
                     var measured = Interpolate(curve, command);
                     // Thrust uses the same voltage² and density scaling as current, then
                     // thrustFactor.
-                    double fixedWorkingCurrent = measured.i * currentScale, thrust = measured.t * currentScale * thrustFactor;
+                    double supplyCurrent = measured.i * currentScale, thrust = measured.t * currentScale * thrustFactor;
                     // Bench electrical input is known directly; shaft power is
                     // that input minus winding and iron losses.
-                    double radialRpm = measured.r * voltageScale;
-                    double omegaMeasured = radialRpm * Math.PI / 30; double inputUsefulAndAuxiliary = fixedWorkingCurrent * voltage * EscEfficiency;
+                    double rpm = measured.r * voltageScale;
+                    double omegaMeasured = rpm * Math.PI / 30; double input = supplyCurrent * voltage * EscEfficiency;
                     // Motor-side current is supply current divided by duty; its copper loss plus
                     // iron loss is capped at the electrical input, so shaft power is never
                     // negative.
-                    double maximumElectricalPower = fixedWorkingCurrent * EscEfficiency / Math.Max(0.01, command); double escAndWindingAtMeasurement = Math.Min(inputUsefulAndAuxiliary, maximumElectricalPower * maximumElectricalPower * resistance + motor.noLoadCurrentA * kt * omegaMeasured); double shaft = inputUsefulAndAuxiliary - escAndWindingAtMeasurement;
+                    double motorCurrent = supplyCurrent * EscEfficiency / Math.Max(0.01, command); double loss = Math.Min(input, motorCurrent * motorCurrent * resistance + motor.noLoadCurrentA * kt * omegaMeasured); double shaft = input - loss;
                     // Below the anchor, shaft power follows the cube of the speed ratio: at half
                     // the anchor speed it is one eighth.
-                    if (command < defaultAnchorDuty)
+                    if (command < anchorDuty)
                     {
-                        var anchor = Interpolate(curve, defaultAnchorDuty);
-                        double anchorFixed = anchor.i * currentScale, anchorOmega = anchor.r * voltageScale * Math.PI / 30;
-                        double anchorInput = anchorFixed * voltage * EscEfficiency, anchorMaximum = anchorFixed * EscEfficiency / Math.Max(0.01, defaultAnchorDuty);
-                        double anchorAuxiliary = Math.Min(anchorInput, anchorMaximum * anchorMaximum * resistance + motor.noLoadCurrentA * kt * anchorOmega);
-                        if (anchorOmega > 0.01) { shaft = Math.Min(inputUsefulAndAuxiliary, (anchorInput - anchorAuxiliary) * Math.Pow(omegaMeasured / anchorOmega, 3)); escAndWindingAtMeasurement = inputUsefulAndAuxiliary - shaft; }
+                        var anchor = Interpolate(curve, anchorDuty);
+                        double anchorSupplyCurrent = anchor.i * currentScale, anchorOmega = anchor.r * voltageScale * Math.PI / 30;
+                        double anchorInput = anchorSupplyCurrent * voltage * EscEfficiency, anchorMotorCurrent = anchorSupplyCurrent * EscEfficiency / Math.Max(0.01, anchorDuty);
+                        double anchorLoss = Math.Min(anchorInput, anchorMotorCurrent * anchorMotorCurrent * resistance + motor.noLoadCurrentA * kt * anchorOmega);
+                        if (anchorOmega > 0.01) { shaft = Math.Min(input, (anchorInput - anchorLoss) * Math.Pow(omegaMeasured / anchorOmega, 3)); loss = input - shaft; }
                     }
                     // A stalled rotor turns all of its input into loss.
-                    if (omegaMeasured <= 0.01) { escAndWindingAtMeasurement += shaft; shaft = 0; }
+                    if (omegaMeasured <= 0.01) { loss += shaft; shaft = 0; }
                     // torqueFactor scales only shaft power; the loss term stays as measured.
                     shaft *= torqueFactor;
-                    double current = (shaft + escAndWindingAtMeasurement) / EscEfficiency;
-                    // Here current holds power in watts, and dividing by voltage gives amps.
-                    return new MotorPoint(thrust, current / voltage, radialRpm, shaft, escAndWindingAtMeasurement, omegaMeasured > 0.01 ? shaft / omegaMeasured : 0, current * (1 - EscEfficiency));
+                    double power = (shaft + loss) / EscEfficiency;
+                    // Dividing the power in watts by voltage gives amps.
+                    return new MotorPoint(thrust, power / voltage, rpm, shaft, loss, omegaMeasured > 0.01 ? shaft / omegaMeasured : 0, power * (1 - EscEfficiency));
                 }
                 var value = AtDuty(duty);
                 if (value.currentA <= maximum) return value;
-                double df = 0, dc = duty;
+                double low = 0, high = duty;
                 // Bisects duty over 28 halvings, treating supply current as rising with duty.
-                for (int i = 0; i < 28; i++) { double m = (df + dc) * 0.5; if (AtDuty(m).currentA > maximum) dc = m; else df = m; }
+                for (int i = 0; i < 28; i++) { double m = (low + high) * 0.5; if (AtDuty(m).currentA > maximum) high = m; else low = m; }
                 // Returns the lower bound, so the result never exceeds the limit.
-                return AtDuty(df);
+                return AtDuty(low);
             }
             double d = prop.diameterInch * 0.0254, pitch = prop.pitchInch / prop.referencePitchInch, blades = (double)prop.blades / prop.referenceBlades;
             // Propeller torque Q = cp·ρ·n²·D⁵ with n = ω/2π, which gives the 8π³ denominator.
@@ -246,10 +246,10 @@ namespace CalroNia
                 omega = (lowOmega + highOmega) * 0.5;
             }
             double torque = qCoeff * omega * omega; double equivalentTorqueCurrent = torque / kt + motor.noLoadCurrentA; double resistanceHeat = equivalentTorqueCurrent * equivalentTorqueCurrent * resistance, iron = motor.noLoadCurrentA * kt * omega, shaft = torque * omega;
-            double current = (shaft + resistanceHeat + iron) / EscEfficiency;
+            double power = (shaft + resistanceHeat + iron) / EscEfficiency;
             // Thrust = ct·ρ·n²·D⁴, scaled by pitch ratio^0.6, blade ratio and thrustFactor; RPM is
             // ω·60/2π.
-            return new MotorPoint(thrustFactor * prop.ct * Math.Pow(pitch, .6) * blades * rho * Math.Pow(omega / (2 * Math.PI), 2) * Math.Pow(d, 4), current / voltage, omega * 60 / (2 * Math.PI), shaft, resistanceHeat + iron, torque, current * (1 - EscEfficiency));
+            return new MotorPoint(thrustFactor * prop.ct * Math.Pow(pitch, .6) * blades * rho * Math.Pow(omega / (2 * Math.PI), 2) * Math.Pow(d, 4), power / voltage, omega * 60 / (2 * Math.PI), shaft, resistanceHeat + iron, torque, power * (1 - EscEfficiency));
         }
         static (double t, double i, double r) Interpolate(ThrustCurve curve, double duty)
         {

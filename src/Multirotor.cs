@@ -575,7 +575,7 @@ namespace CalroNia
             DescentApproximation = false;
             // Accumulates the thrust, in newtons, of every rotor at the stick throttle; it later
             // becomes the lift collective.
-            double desiredPower = 0d;
+            double desiredThrust = 0d;
             for (int i = 0; i < Rotors.Length; i++)
             {
                 var r = Rotors[i];
@@ -623,7 +623,7 @@ namespace CalroNia
                         i, throttle, VoltageV, rho);
                     MotorPoint full = EvaluateRotor(
                         i, 1.0, VoltageV, rho);
-                    desiredPower += motor.thrustN;
+                    desiredThrust += motor.thrustN;
                     limits[i] = (float)full.thrustN;
                     if (motor.thrustN < 1e-4) motor = full;
                     levers[i] = motor.thrustN > 1e-4
@@ -641,7 +641,7 @@ namespace CalroNia
                     ? vtol.SurfaceTorque(desiredTorque)
                     : Vector3.zero;
                 Body.AddTorque(rot * surfaceTorque, ForceMode.Force);
-                float liftCollective = (float)desiredPower;
+                float liftCollective = (float)desiredThrust;
                 if (vtolAssist) liftCollective = vtol.LiftCollective;
                 else if (vtol != null) liftCollective = Mathf.Lerp(
                     liftCollective, vtol.LiftCollective,
@@ -740,7 +740,7 @@ namespace CalroNia
                 // the avionics load.
                 VoltageV = (float)Powertrain.SolvePackVoltage(relaxedOpen,
                     packResistance, packCurrent);
-                foreach (var zero in Rotors) ClearMotorOutput(zero);
+                foreach (var r in Rotors) ClearMotorOutput(r);
                 DescentApproximation = false;
             }
 
@@ -769,15 +769,15 @@ namespace CalroNia
                     ForceMode.Force);
                 // Airspeed magnitude at the rotor, which raises cooling by 8% per m/s; for
                 // example, 10 m/s gives 1.8 times.
-                float phase = Mathf.Sqrt(
+                float rotorAirspeed = Mathf.Sqrt(
                     r.axialAirMs * r.axialAirMs +
                     r.transverseAirMs * r.transverseAirMs);
-                float heat = (float)Config.motor.coolingWK * (1f + 0.08f * phase)
+                float cooling = (float)Config.motor.coolingWK * (1f + 0.08f * rotorAirspeed)
                     * (r.temperatureC - Environment.temperatureC);
                 // Explicit Euler step of loss heat minus cooling over thermal capacity, clamped
                 // between ambient and 400 °C.
                 r.temperatureC = Mathf.Clamp(r.temperatureC +
-                    dt * ((float)motor.lossW - heat)
+                    dt * ((float)motor.lossW - cooling)
                     / (float)Config.motor.thermalCapacityJK,
                     Environment.temperatureC, 400f);
                 totalCurrent += r.currentA;

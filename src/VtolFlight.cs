@@ -215,11 +215,11 @@ namespace CalroNia
         /// </summary>
         public Vector3 SurfaceTorque(Vector3 requested)
         {
-            float wing = Mathf.SmoothStep(0f, 1f,
+            float wingWeight = Mathf.SmoothStep(0f, 1f,
                 Mathf.InverseLerp(this.wing.cruiseSpeedMs * .5f, this.wing.cruiseSpeedMs, ForwardAirspeed));
-            float scale = .8f * wing * surfaceAuthority;
-            float span = this.wing.wingAreaM2 / this.wing.spanM;
-            var limit = dynamicArea * new Vector3(span * .82f, this.wing.spanM * .12f, this.wing.spanM * .24f);
+            float scale = .8f * wingWeight * surfaceAuthority;
+            float chord = this.wing.wingAreaM2 / this.wing.spanM;
+            var limit = dynamicArea * new Vector3(chord * .82f, this.wing.spanM * .12f, this.wing.spanM * .24f);
             return new Vector3(
                 Mathf.Clamp(requested.x * scale, -limit.x, limit.x),
                 Mathf.Clamp(requested.y * scale, -limit.y, limit.y),
@@ -255,9 +255,9 @@ namespace CalroNia
                 // per unit of pitch stick.
                 float noseUp = Mathf.Lerp(-5f, 0f,
                     Mathf.InverseLerp(.08f, .4f, command.throttle)) - command.pitch * 25f;
-                float after = TransitionReadySeconds * (requiredCl - requiredCruiseCl);
+                float liftTrim = TransitionReadySeconds * (requiredCl - requiredCruiseCl);
                 targetPitch = Mathf.Clamp(
-                    ((attitude.y - noseUp) * Mathf.Deg2Rad - requiredCl) * 2.4f - after,
+                    ((attitude.y - noseUp) * Mathf.Deg2Rad - requiredCl) * 2.4f - liftTrim,
                     -.34f, .34f);
                 targetRoll = Mathf.Clamp(
                     -Mathf.DeltaAngle(attitude.x, requestedBank) * Mathf.Deg2Rad * .56f,
@@ -266,13 +266,13 @@ namespace CalroNia
             float roll = Mathf.Clamp(attitude.x, -65, 65) * Mathf.Deg2Rad;
             // Coordinated-turn rate g·tan(roll)/V, faded out as the aircraft nears knife-edge or
             // inverted: 30° at 20 m/s gives about 0.28 rad/s.
-            float bank = Mathf.Clamp01((rotation * Vector3.up).y * 2f)
+            float turnRate = Mathf.Clamp01((rotation * Vector3.up).y * 2f)
                 * 9.80665f * Mathf.Tan(roll) / speed;
 
             float pitchError = targetPitch + TransitionReadySeconds * (alpha - requiredCruiseCl);
             float yawCommand = command.yaw * .1f;
-            float rollCommand = yawCommand + .33f * sideslip;
-            float yawCommandDelta = targetRoll - .025f * sideslip;
+            float rudderCommand = yawCommand + .33f * sideslip;
+            float aileronCommand = targetRoll - .025f * sideslip;
             // Normalized deflections for display, using the same limits the targets are clamped
             // to.
             VisualControls = new Vector3(
@@ -284,8 +284,8 @@ namespace CalroNia
             // for x, span for y and z) times the clamped command.
             var cruise = authority * new Vector3(
                 wingChord * Mathf.Clamp(pitchError, -.55f, .55f),
-                this.wing.spanM * Mathf.Clamp(rollCommand, -.22f, .22f),
-                this.wing.spanM * Mathf.Clamp(yawCommandDelta, -.28f, .28f));
+                this.wing.spanM * Mathf.Clamp(rudderCommand, -.22f, .22f),
+                this.wing.spanM * Mathf.Clamp(aileronCommand, -.28f, .28f));
 
             // Wing dihedral and fixed fins are proportional stability, not aerobatic rate authority.
             float maximum = .75f * minInertia / dt;
@@ -294,8 +294,8 @@ namespace CalroNia
             float yawStability = authority * this.wing.spanM * this.wing.spanM / speed;
             var damp = new Vector3(
                 Mathf.Min(13f * pitchStability, maximum) * rates.x,
-                Mathf.Min(1.7f * rollStability, maximum) * (rates.y - bank),
-                Mathf.Min(1.3f * yawStability, maximum) * rates.z);
+                Mathf.Min(1.7f * yawStability, maximum) * (rates.y - turnRate),
+                Mathf.Min(1.3f * rollStability, maximum) * rates.z);
             return cruise - damp;
         }
 
