@@ -135,7 +135,7 @@ namespace CalroNia
         /// actionReady is set once the binding has been seen inactive since the last
         /// InvalidateActions.
         /// </summary>
-        readonly bool[] actionState = new bool[7], actionReady = new bool[7];
+        readonly bool[] actionState = new bool[RadioProfile.BindingCount], actionReady = new bool[RadioProfile.BindingCount];
         /// <summary>
         /// Maps a relative control path to its value when learning began; PollLearning scores
         /// movement against it.
@@ -164,9 +164,8 @@ namespace CalroNia
             get
             {
                 // Filtered again on every read, so each call returns a new array.
-                var devices = InputSystem.devices
+                return InputSystem.devices
                     .Where(d => d.enabled && IsRadioDevice(d)).ToArray();
-                return devices;
             }
         }
         public bool Connected => Device != null && Device.added && Device.enabled;
@@ -461,11 +460,11 @@ namespace CalroNia
                 var legacyKey = Profile.deviceKey;
                 // Старые профили Oxbot хранились под именем из производителя,
                 // модели и серийного номера.
-                var legacyPace = !File.Exists(path) && IsOxbot(device);
+                var useLegacyFile = !File.Exists(path) && IsOxbot(device);
                 // Used only for IsOxbot devices without a hashed file. The fallback name is
                 // manufacturer, product and serial with invalid file-name characters replaced by
                 // underscores, and it needs a serial.
-                if (legacyPace)
+                if (useLegacyFile)
                 {
                     var legacy = device.description;
                     if (string.IsNullOrEmpty(legacy.serial)) return;
@@ -488,7 +487,7 @@ namespace CalroNia
                 if (loaded.deviceKey != legacyKey) return;
                 loaded.Validate();
                 // Старый профиль с осями, которых нет у устройства, считается несовместимым.
-                if (legacyPace && loaded.Channels.Any(
+                if (useLegacyFile && loaded.Channels.Any(
                     c => Control(c) == null)) return;
                 // Локальный дескриптор может немного отличаться от того, чей профиль найден.
                 loaded.deviceKey = Profile.deviceKey;
