@@ -191,15 +191,15 @@ namespace CalroNia
             RoadArm(s, false, -30f, road);
             if (col == 5) RoadArm(s, true, 30f, road);
             if (row == lastRow) RoadArm(s, false, 30f, road);
-            var endpointPaving = site == SiteKind.Village
+            var edgePaving = site == SiteKind.Village
                 ? DistrictTile.Grass : site == SiteKind.Harbor ? DistrictTile.Concrete : DistrictTile.Pavers;
             // The inner square, 60 - 15.4 = 44.6 m, exactly fills the space between the road edges
             // at ±22.3. The 40 m walk or grass square on top leaves a 2.3 m band of the edge
             // paving showing on each side.
-            float turnableRoad = CellSize - RoadWidth;
+            float innerSize = CellSize - RoadWidth;
             // Vertical offsets of a few millimetres stack the layers: a piece drawn higher covers
             // the ones below it instead of fighting them at the same height.
-            s.surface.Ground(0f, 0.027f, 0f, turnableRoad, turnableRoad, endpointPaving);
+            s.surface.Ground(0f, 0.027f, 0f, innerSize, innerSize, edgePaving);
             s.surface.Ground(0f, 0.034f, 0f, 40f, 40f,
                 site == SiteKind.Village ? DistrictTile.Grass : DistrictTile.Walk);
         }
@@ -297,7 +297,7 @@ namespace CalroNia
 
         void Downtown(Sector s, int row, int col, int variant)
         {
-            var stone = new[] { DistrictTile.Glass, DistrictTile.GlassTeal, DistrictTile.GlassBlue };
+            var glazing = new[] { DistrictTile.Glass, DistrictTile.GlassTeal, DistrictTile.GlassBlue };
             var masonry = new[] { DistrictTile.SandBay, DistrictTile.BrickBay, DistrictTile.CreamBay };
             // Four towers sit in the quadrants at ±10.2 m: i = 0 is south-west, 1 south-east, 2
             // north-west and 3 north-east. Each tower's seed is the variant plus 17·i.
@@ -315,7 +315,7 @@ namespace CalroNia
                 bool glass = seed % 3 != 1;
                 float w = 12.6f + seed % 5f;
                 float d = 13.2f + seed % 4f;
-                var wall = glass ? stone[(seed / 3) % stone.Length] : masonry[(seed / 3) % masonry.Length];
+                var wall = glass ? glazing[(seed / 3) % glazing.Length] : masonry[(seed / 3) % masonry.Length];
                 // A one-storey, 3.8 m shop base is 1.2 m wider and 1 m deeper than the tower,
                 // which starts on its top. With seed 0: the shop top is 3.8, there are 4 floors, w
                 // = 12.6, and the tower top is 3.8 + 4·2.95 = 15.6.
@@ -349,9 +349,9 @@ namespace CalroNia
             {
                 float bottom = Building(s, 3f, 3f, 14f, 21f, 0f, 2, 3.5f, walls[col], DistrictTile.Slate);
                 s.Roof(3f, 3f, 14.7f, 21.7f, bottom, 3.6f, DistrictTile.Cream, DistrictTile.Slate);
-                float yard = Building(s, 3f, -10.5f, 6.7f, 6.7f, 0f, 4, 3.15f,
+                float towerTop = Building(s, 3f, -10.5f, 6.7f, 6.7f, 0f, 4, 3.15f,
                     DistrictTile.CreamBay, DistrictTile.Slate);
-                s.Roof(3f, -10.5f, 7.3f, 7.3f, yard, 3.5f, DistrictTile.Cream, DistrictTile.Copper);
+                s.Roof(3f, -10.5f, 7.3f, 7.3f, towerTop, 3.5f, DistrictTile.Cream, DistrictTile.Copper);
                 Tree(s, -14f, 11f, 6f, variant);
                 Tree(s, 14f, 12f, 5f, variant + 1);
                 return;
@@ -739,7 +739,7 @@ namespace CalroNia
         /// <summary>
         /// Picks one of three consecutive tile values by seed % 3.
         /// </summary>
-        static DistrictTile Shop(int seed) => (DistrictTile)(40 + seed % 3);
+        static DistrictTile Shop(int seed) => DistrictTile.Shop + seed % 3;
 
         static float Building(Sector s, float x, float z, float w, float d, float bottom, int floors,
                               float floorHeight, DistrictTile walls, DistrictTile roof)
@@ -809,7 +809,7 @@ namespace CalroNia
             // The crown radius is 19% to 21.4% of the height. Every caller passes a non-negative
             // seed, so seed % 3 picks one of three foliage tiles.
             float sideBase = h * (.19f + .012f * (seed % 3));
-            var foliage = (DistrictTile)(DistrictTile.Leaves + seed % 3);
+            var foliage = DistrictTile.Leaves + seed % 3;
             // The trunk is 44% of the height. The crown starts at 32% and is built from three
             // eight-sided frustums: widening, narrowing, then closing to a point.
             s.Solid(origin + Vector3.up * h * .22f, new Vector3(h * .058f, h * .44f, h * .058f), DistrictTile.Wood, DistrictTile.Wood);
@@ -874,7 +874,7 @@ namespace CalroNia
         static void Car(Sector s, float x, float z, int seed)
         {
             // Picks one of four body tiles by seed % 4. Callers pass non-negative seeds.
-            var body = (DistrictTile)(DistrictTile.Navy + seed % 4);
+            var body = DistrictTile.Navy + seed % 4;
             s.Solid(new Vector3(x, .63f, z), new Vector3(3.96f, .86f, 1.62f), body, body);
             // The car is aligned with x. Its cabin sits 0.27 m toward -x, and its four wheels are
             // detail only.

@@ -321,8 +321,8 @@ namespace CalroNia
                     return color * .67f;    // solid spandrel below the recessed opening
                 // A frame band sits at the left, right and top of the opening. TimberBay paints it
                 // a fixed colour instead of a lighter base colour.
-                var timber = u < .2f || u > .8f || v > .77f;
-                if (timber)
+                var frame = u < .2f || u > .8f || v > .77f;
+                if (frame)
                     return tile == DistrictTile.TimberBay
                         ? new Color(.35f, .48f, .42f)
                         : color * 1.12f;
@@ -359,8 +359,8 @@ namespace CalroNia
             var glass = new Color(.32f, .45f, .48f) * (.78f + .41f * v);
             // Only v below 0.14 takes effect here, because v above 0.65 has already returned. It
             // paints a solid base under the glass.
-            var door = v < .14f || v > .89f;
-            if (door)
+            var plinth = v < .14f || v > .89f;
+            if (plinth)
                 return color;
             if (Mathf.Abs(u - .5f) < .025f || Mathf.Abs(v - .33f) < .018f)
                 return color * .68f;

@@ -121,15 +121,15 @@ namespace CalroNia
                 var angle = rotation + Mathf.PI * 2 * i / sides;
                 var next = rotation + Mathf.PI * 2 * (i + 1) / sides;
                 var ring = new Vector3(Mathf.Cos(angle), 0, Mathf.Sin(angle));
-                var ring2 = new Vector3(Mathf.Cos(next), 0, Mathf.Sin(next));
-                Vector3 bottomA = at + ring * bottom, bottomB = at + ring2 * bottom;
+                var nextRing = new Vector3(Mathf.Cos(next), 0, Mathf.Sin(next));
+                Vector3 bottomA = at + ring * bottom, bottomB = at + nextRing * bottom;
                 var topA = at + ring * top + Vector3.up * height;
                 // A zero top radius makes each side a triangle meeting at the apex, which gives a
                 // cone or pyramid.
                 if (top == 0)
                     Triangle(bottomA, topA, bottomB, tile);
                 else
-                    Quad(bottomA, topA, at + ring2 * top + Vector3.up * height,
+                    Quad(bottomA, topA, at + nextRing * top + Vector3.up * height,
                         bottomB, tile);
             }
         }

@@ -110,8 +110,7 @@ namespace CalroNia
                         transform = combined.transform.worldToLocalMatrix * renderer.localToWorldMatrix
                     };
                 }
-                var mesh = new Mesh { name = "Combined scenery" };
-                Mesh owned = Own(mesh);
+                Mesh owned = Own(new Mesh { name = "Combined scenery" });
                 if (vertices > 65535) owned.indexFormat = IndexFormat.UInt32;
                 // Merging into one submesh and applying the transforms is why only single-submesh,
                 // single-material members are accepted.
@@ -120,9 +119,9 @@ namespace CalroNia
                 // it instead of merging it again.
                 owned.UploadMeshData(true);
                 combined.AddComponent<MeshFilter>().sharedMesh = owned;
-                var renderer2 = combined.AddComponent<MeshRenderer>();
-                renderer2.sharedMaterial = key.material;
-                renderer2.shadowCastingMode = key.mode;
+                var combinedRenderer = combined.AddComponent<MeshRenderer>();
+                combinedRenderer.sharedMaterial = key.material;
+                combinedRenderer.shadowCastingMode = key.mode;
                 // Members are only disabled, not destroyed, so their objects and meshes stay in
                 // the scene.
                 foreach (MeshRenderer renderer in members) renderer.enabled = false;
@@ -207,8 +206,7 @@ namespace CalroNia
         private MeshRenderer MeshObject(string name, Vector3[] vertices, Vector2[] uv, int[] indices, Material material,
             bool shadows)
         {
-            var mesh = new Mesh { name = name };
-            Mesh owned = Own(mesh);
+            Mesh owned = Own(new Mesh { name = name });
             // Vertices must be assigned before the triangles that index them.
             owned.vertices = vertices;
             owned.uv = uv;
@@ -266,8 +264,8 @@ namespace CalroNia
                     float v = z / (float)(res - 1);
                     // Positions are measured from the terrain's centre, so the runway band is
                     // centred on x = 0.
-                    float world_x = (u - 0.5f) * data.size.x;
-                    float world_z = (v - 0.5f) * data.size.z;
+                    float worldX = (u - 0.5f) * data.size.x;
+                    float worldZ = (v - 0.5f) * data.size.z;
                     // GetSteepness returns degrees; 13° gives 0 and 39° gives 1. At 26°, steep =
                     // 0.5 and rock = 0.25 × 0.72 = 0.18 on non-mountain sites.
                     float steep = Mathf.InverseLerp(13f, 39f, data.GetSteepness(u, v));
@@ -278,18 +276,18 @@ namespace CalroNia
                     float grassWeight = Mathf.SmoothStep(0.07f, industrial ? 0.89f : 0.68f,
                         Mathf.InverseLerp(0.36f, 0.72f, colorNoise));
                     // Weight 1 within 9 m of the centreline, fading to 0 by 27 m.
-                    float runway = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(9f, 27f, Mathf.Abs(world_x)));
+                    float runway = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(9f, 27f, Mathf.Abs(worldX)));
                     // Rises over z = -62..-36 and falls over z = 281..306, limiting grading to the
                     // airfield's length.
-                    float apron = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-62f, -36f, world_z))
-                        * (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(281f, 306f, world_z)));
+                    float apron = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-62f, -36f, worldZ))
+                        * (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(281f, 306f, worldZ)));
                     // Civil sites get no graded gravel from the runway band; elsewhere it peaks at
                     // 0.9, so some natural cover always remains.
                     float graded = civil ? 0f : runway * apron * 0.90f;
                     if (industrial)
                     {
                         float taxiway = 1f - Mathf.SmoothStep(0f, 1f,
-                            Mathf.InverseLerp(42f, 138f, Mathf.Abs(world_x)));
+                            Mathf.InverseLerp(42f, 138f, Mathf.Abs(worldX)));
                         // The wider industrial band reaches 138 m and is broken up by colorNoise;
                         // Max keeps the stronger of the two gravel masks.
                         graded = Mathf.Max(graded, taxiway * apron * colorNoise);
@@ -384,8 +382,8 @@ namespace CalroNia
             {
                 // The direction is scaled to half the width, then rotated 90° on the next line to
                 // give the sideways offset.
-                Vector2 normal = (end - start).normalized * (width * 0.5f);
-                Vector2 offset = new Vector2(-normal.y, normal.x);
+                Vector2 along = (end - start).normalized * (width * 0.5f);
+                Vector2 offset = new Vector2(-along.y, along.x);
                 int first = vertices.Count;
                 vertices.Add(new Vector3(start.x - offset.x, height, start.y - offset.y));
                 vertices.Add(new Vector3(end.x - offset.x, height, end.y - offset.y));

@@ -242,8 +242,8 @@ namespace CalroNia
         {
             // The runway collider is a hidden 20 by 330 m slab whose top sits at y = 0 and spans z
             // = -45 to 285; the visible runway comes from art.Runway.
-            Transform officialRunway = Box("Runway collision", new Vector3(0, -.04f, 120), new Vector3(20, .08f, 330), new Color(.18f, .21f, .23f), true);
-            officialRunway.GetComponent<MeshRenderer>().enabled = false;
+            Transform runwayCollision = Box("Runway collision", new Vector3(0, -.04f, 120), new Vector3(20, .08f, 330), new Color(.18f, .21f, .23f), true);
+            runwayCollision.GetComponent<MeshRenderer>().enabled = false;
             art.Runway(env.weather == WeatherKind.Rain);
             art.AirfieldMarkings(env.site);
             // 22 dashes, each 6 m long, placed every 15 m with centers from z = -35 to z = 280.
