@@ -19,15 +19,15 @@ public sealed class FlightCamera : MonoBehaviour {
     /// Layers 27 and 28 are removed from the culling mask once in Awake, so no view ever draws
     /// them.
     /// </summary>
-    const int MiniRotorMask = (1 << 27) | (1 << 28);
+    const int StereoLayers = StereoFlightView.ReservedLayers;
     /// <summary>
     /// Layer 29 is hidden only while the FPV or Gimbal view is active.
     /// </summary>
-    const int FpvSelfMask = 1 << 29;
+    const int FpvSelfMask = 1 << AirframeArt.VisualLayer;
     /// <summary>
     /// Layer 26 is the only layer that KeepOutsideBuildings casts against.
     /// </summary>
-    const int StaticScraps = 1 << 26;
+    const int ObstacleMask = 1 << CivilDistrict.ObstacleLayer;
 
     public Multirotor Drone;
     internal RadioInput Radio;
@@ -222,7 +222,7 @@ public sealed class FlightCamera : MonoBehaviour {
     /// </summary>
     void Awake() {
         cameraComponent = GetComponent<Camera>();
-        sceneMask = cameraComponent.cullingMask & ~MiniRotorMask;
+        sceneMask = cameraComponent.cullingMask & ~StereoLayers;
         cameraComponent.cullingMask = sceneMask;
         cameraComponent.nearClipPlane = 0.012f;
         cameraComponent.farClipPlane = 4300f;
@@ -335,7 +335,7 @@ public sealed class FlightCamera : MonoBehaviour {
         var delta = desired - target;
         float length = delta.magnitude;
         // The length check also avoids dividing by zero when the camera sits on the drone.
-        if (length > 0.08f && Physics.SphereCast(target, 0.08f, delta / length, out var hit, length, StaticScraps, QueryTriggerInteraction.Ignore))
+        if (length > 0.08f && Physics.SphereCast(target, 0.08f, delta / length, out var hit, length, ObstacleMask, QueryTriggerInteraction.Ignore))
             desired = target + delta / length * Mathf.Max(0.025f, hit.distance - 0.08f);
         transform.position = desired;
     }

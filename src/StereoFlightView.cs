@@ -21,7 +21,7 @@ namespace CalroNia
         public const int InterfaceLayer = 27;
         const int CompositeLayer = 28;
         // Layers reserved for the stereo interface and the composite.
-        public const int ReservedLayers = (1 << 27) | (1 << CompositeLayer);
+        public const int ReservedLayers = (1 << InterfaceLayer) | (1 << CompositeLayer);
         public const float UiSize = 900f;
 
         readonly GameObject root;
