@@ -77,7 +77,7 @@ namespace CalroNia
             float frame = config.frameDiameterM * .5f;
             // Holds the full propeller diameter in metres, at 0.0254 m per inch: a 5-inch prop
             // gives 0.127. The blade and disc builders take it as a diameter.
-            float radius = (float)config.prop.diameterInch * .0254f;
+            float propDiameter = (float)config.prop.diameterInch * .0254f;
             carbon = Surface("Carbon laminate", new Color(.29f, .33f, .34f), .22f, .42f);
             carbon.mainTexture = MakeCarbon(); carbon.mainTextureScale = new Vector2(4, 4);
             anodized = Surface("Anodized aluminium", new Color(.19f, .23f, .25f), .64f, .37f);
@@ -126,19 +126,19 @@ namespace CalroNia
             }
             // Pitch-to-diameter ratio, e.g. 4.5/5 = 0.9; BladeMesh turns it into blade angle. One
             // blade mesh and one disc mesh are shared by all rotors.
-            Mesh blade = Own(BladeMesh(radius, (float)(config.prop.pitchInch / config.prop.diameterInch)));
-            Mesh disk = Own(DiskMesh(radius));
+            Mesh blade = Own(BladeMesh(propDiameter, (float)(config.prop.pitchInch / config.prop.diameterInch)));
+            Mesh disk = Own(DiskMesh(propDiameter));
             for (int i = 0; i < config.rotorCount; i++)
             {
                 Vector3 hub = config.RotorPosition(i);
                 // When IsCoaxial is true, only even-indexed rotors build landing gear; otherwise
                 // every rotor does.
-                BuildRotor(i, hub, frame, radius, clearance, config.prop.blades, blade, disk, micro,
+                BuildRotor(i, hub, frame, propDiameter, clearance, config.prop.blades, blade, disk, micro,
                     !config.IsCoaxial || i % 2 == 0);
                 // The offset of frame*0.192 matches the shaft height in BuildRotor (scale equals
                 // frame there), so the ring surrounds the blades.
                 if (config.airframe == AirframeKind.Ducted)
-                    BuildDuct(hub + Vector3.up * frame * .192f, radius);
+                    BuildDuct(hub + Vector3.up * frame * .192f, propDiameter);
             }
             if (config.IsVtol) BuildWing(config.vtol, frame);
             Plate(root, "Gimbal body", new Vector3(0, -frame * .14f, frame * .39f), new Vector3(frame * .17f, frame * .16f, frame * .19f), anodized);
@@ -166,10 +166,10 @@ namespace CalroNia
         /// line from the centre out to the motor.
         /// </summary>
         void BuildRotor(int i, Vector3 hub, float scale, float diameter, float clearance, int blades,
-            Mesh blade, Mesh disk, bool fpv, bool landingLeg)
+            Mesh blade, Mesh disk, bool micro, bool landingLeg)
         {
             Transform arm = Plate(root, "Carbon arm", hub * .57f,
-                new Vector3(scale * (fpv ? .11f : .125f), scale * .086f, scale * .94f), carbon);
+                new Vector3(scale * (micro ? .11f : .125f), scale * .086f, scale * .94f), carbon);
             // Points the arm's long local z axis (scale*0.94) from the centre toward the hub; the
             // ESC and the leads copy this rotation.
             arm.localRotation = Quaternion.LookRotation(hub, Vector3.up);
@@ -200,11 +200,11 @@ namespace CalroNia
                     Quaternion.Euler(0, b * 360f / blades, 0);
             // Parented to root and not to prop, so the disc stays still while the blades turn;
             // shadows are off for the transparent disc.
-            Transform dz = Shape(root, "Spinning prop disc", disk, diskMaterial);
-            dz.localPosition = shaft; var dzRenderer = dz.GetComponent<MeshRenderer>();
-            dzRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            dzRenderer.receiveShadows = false;
-            blur[i] = dz.gameObject; blur[i].SetActive(false);
+            Transform blurDisc = Shape(root, "Spinning prop disc", disk, diskMaterial);
+            blurDisc.localPosition = shaft; var blurRenderer = blurDisc.GetComponent<MeshRenderer>();
+            blurRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            blurRenderer.receiveShadows = false;
+            blur[i] = blurDisc.gameObject; blur[i].SetActive(false);
             if (!landingLeg) return;
             // hub is a copy, so zeroing y only moves the gear onto the horizontal plane below the
             // arm.
@@ -272,29 +272,29 @@ namespace CalroNia
             rudder = Node(root, "Rudder hinge"); rudder.localPosition = new Vector3(0, .2f, -radius * .96f);
             Plate(rudder, "Rudder", Vector3.back * radius * .052f, new Vector3(.024f, radius * .36f, radius * .096f), anodized);
             Transform pusherMotor = Node(root, "Pusher motor");
-            float pusherRadius = (float)wing.pusherProp.diameterInch * .0254f;
-            pusherMotor.localPosition = new Vector3(0, .095f, -radius * 1.11f - pusherRadius * .1f);
+            float pusherDiameter = (float)wing.pusherProp.diameterInch * .0254f;
+            pusherMotor.localPosition = new Vector3(0, .095f, -radius * 1.11f - pusherDiameter * .1f);
             // Tips the motor node so the local y axis, which the blades spin about, lies along the
             // fore-aft axis.
             pusherMotor.localRotation = Quaternion.Euler(90, 0, 0);
             // Support length grows with frame and pusher size; its centre is moved forward by half
             // that length, so it runs from the motor toward the fuselage.
-            float support = radius * .28f + pusherRadius * .1f;
+            float support = radius * .28f + pusherDiameter * .1f;
             Plate(root, "Aft motor support", pusherMotor.localPosition + Vector3.forward * support * .5f,
                 new Vector3(radius * .15f, radius * .14f, support), fuselage);
-            Part(pusherMotor, "Pusher motor bell", PrimitiveType.Cylinder, Vector3.up * pusherRadius * .07f,
-                new Vector3(pusherRadius * .27f, pusherRadius * .08f, pusherRadius * .27f), anodized);
+            Part(pusherMotor, "Pusher motor bell", PrimitiveType.Cylinder, Vector3.up * pusherDiameter * .07f,
+                new Vector3(pusherDiameter * .27f, pusherDiameter * .08f, pusherDiameter * .27f), anodized);
             Part(pusherMotor, "Pusher propeller hub", PrimitiveType.Cylinder, Vector3.zero,
-                new Vector3(pusherRadius * .17f, pusherRadius * .03f, pusherRadius * .17f), aluminum);
+                new Vector3(pusherDiameter * .17f, pusherDiameter * .03f, pusherDiameter * .17f), aluminum);
             // Assigning pusher here is what turns on the VTOL branch in Update.
             pusher = Node(pusherMotor, "Pusher propeller");
-            Mesh pusherBlade = Own(BladeMesh(pusherRadius, (float)(wing.pusherProp.pitchInch / wing.pusherProp.diameterInch)));
+            Mesh pusherBlade = Own(BladeMesh(pusherDiameter, (float)(wing.pusherProp.pitchInch / wing.pusherProp.diameterInch)));
             for (int b = 0; b < wing.pusherProp.blades; b++)
                 Shape(pusher, "Pusher blade", pusherBlade, white).localRotation = Quaternion.Euler(0, 360f * b / wing.pusherProp.blades, 0);
             // Placed under pusherMotor, so the disc shares the motor's tilt but not the blade
             // rotation.
             Transform pusherBlurObject = Shape(pusherMotor, "Pusher exposure blur",
-                Own(DiskMesh(pusherRadius)), diskMaterial);
+                Own(DiskMesh(pusherDiameter)), diskMaterial);
             var pusherBlurRenderer = pusherBlurObject.GetComponent<MeshRenderer>();
             pusherBlurRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             pusherBlurRenderer.receiveShadows = false;

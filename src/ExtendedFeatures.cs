@@ -121,8 +121,8 @@ namespace CalroNia
             // Rows are scaled so force and torques are comparable: with a 0.5 m frame the lever
             // term is 0.25 and the roll/pitch rows are multiplied by 8, while the yaw row maps the
             // largest lever to 0.5.
-            double diameter = Math.Max(.04, c.frameDiameterM * .5);
-            double[] scale = { 1, 2 / diameter, .5 / Math.Max(.002, maximumYaw), 2 / diameter };
+            double radius = Math.Max(.04, c.frameDiameterM * .5);
+            double[] scale = { 1, 2 / radius, .5 / Math.Max(.002, maximumYaw), 2 / radius };
             // Rows are collective, torque x, y, z; a negative collective request is treated as
             // zero.
             var desired = new double[] { Math.Max(0, total), torque.x, torque.y, torque.z };
@@ -409,7 +409,7 @@ namespace CalroNia
         /// Stream positions of size and count placeholders, patched once the final values are
         /// known.
         /// </summary>
-        readonly long riff, frameCount, streamLength, movies, indexBase;
+        readonly long riff, frameCount, streamLength, movieList, indexBase;
         public int Frames { get { return index.Count; } }
         /// <summary>
         /// Stops near 1.8e9 bytes, keeping the file below the 2^31 range of the signed sizes End
@@ -453,7 +453,7 @@ namespace CalroNia
                 writer.Write((short)1); writer.Write((short)24); FourCc("MJPG");
                 writer.Write(width * height * 3); for (int i = 0; i < 4; i++) writer.Write(0);
                 End(strf); End(strl); End(list);
-                movies = Begin("LIST");
+                movieList = Begin("LIST");
                 // Offsets recorded in idx1 are relative to this position, so the first frame right
                 // after "movi" sits at offset 4.
                 indexBase = writer.BaseStream.Position;
@@ -495,7 +495,7 @@ namespace CalroNia
                 {
                     if (!save || Frames == 0)
                         return false; // Temporary file removed in finally.
-                    End(movies);
+                    End(movieList);
                     long idx = Begin("idx1");
                     foreach (var entry in index)
                     {
