@@ -687,13 +687,13 @@ namespace CalroNia
             // Sweep between the two points at a constant 2.6 m/s.
             float legSeconds = Vector3.Distance(a, b) / 2.6f;
             float wave = Elapsed * Mathf.PI / legSeconds;
-            Vector3 current = Vector3.LerpUnclamped(a, b, 0.5f - 0.5f * Mathf.Cos(wave));
+            Vector3 balloon = Vector3.LerpUnclamped(a, b, 0.5f - 0.5f * Mathf.Cos(wave));
             // Adds a vertical bob of up to 0.75 m.
-            current.y += Mathf.Sin(Elapsed * 0.55f) * 0.75f;
+            balloon.y += Mathf.Sin(Elapsed * 0.55f) * 0.75f;
             // Velocity from the last sampled move, shown on the HUD.
-            targetVelocity = (current - movingTarget.position) / delta;
-            movingTarget.position = current;
-            Vector3 toward = current - Position;
+            targetVelocity = (balloon - movingTarget.position) / delta;
+            movingTarget.position = balloon;
+            Vector3 toward = balloon - Position;
             float range = toward.magnitude;
             Vector3 noseDirection = Drone.Body.rotation * Vector3.forward;
             // The camera is the body rotation tilted by the FPV tilt, so the target is tested in
@@ -704,7 +704,7 @@ namespace CalroNia
             // ahead of the nose.
             bool watched = airborne && Drone.AltitudeAGL >= 1f && range >= 12f && range <= 65f
                 && InFrame(Quaternion.Inverse(camera) * toward, app.View.FpvFov, 16f / 9f, 0.88f)
-                && Visible(Position + noseDirection * Drone.Config.frameDiameterM * 0.6f, current);
+                && Visible(Position + noseDirection * Drone.Config.frameDiameterM * 0.6f, balloon);
             if (watched)
             {
                 hold += delta;

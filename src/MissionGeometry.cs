@@ -121,8 +121,7 @@ namespace CalroNia
                     // same rotation that turns it.
                     for (int mark = 0; mark < 4; mark++)
                     {
-                        float a = mark * 90f;
-                        var rot = Quaternion.Euler(0f, 0f, a);
+                        var rot = Quaternion.Euler(0f, 0f, mark * 90f);
                         Piece(pivot, PrimitiveType.Cube, new Vector3(0f, 1.04f, -1.265f) + rot * new Vector3(0f, .65f, 0f), new Vector3(.08f, .17f, .04f), Navy).localRotation = rot;
                     }
                     // The two hands are set at fixed angles, so every face shows the same constant
@@ -153,9 +152,9 @@ namespace CalroNia
         {
             var root = Group(name, position, parent).transform;
             // index 0 gives amber, 1 gives green, and any other value gives aqua.
-            Color color = index == 0 ? Amber : index == 1 ? new Color(.3f,.85f,.13f) : Aqua, dark = Navy;
+            Color color = index == 0 ? Amber : index == 1 ? new Color(.3f,.85f,.13f) : Aqua;
             Piece(root, PrimitiveType.Cube, new Vector3(0f,-.16f,0), new Vector3(.58f,.43f,.46f), color);
-            Piece(root, PrimitiveType.Cylinder, new Vector3(0f,.2f,0), new Vector3(.1f,.24f,.1f), dark);
+            Piece(root, PrimitiveType.Cylinder, new Vector3(0f,.2f,0), new Vector3(.1f,.24f,.1f), Navy);
             Piece(root, PrimitiveType.Sphere, new Vector3(0f,.45f,0), new Vector3(.27f,.27f,.27f), color);
             return root;
         }
