@@ -558,7 +558,7 @@ namespace CalroNia
             // Maps each rotor's output PWM linearly onto pwmMin..pwmMax and clamps it. With
             // 1000..2000, 1500 µs gives 0.5 and 900 gives 0. Output 3 reads lastPwm[2].
             for (int i = 0; i < duty.Length; i++)
-                duty[i] = live && ArmRequested ? Mathf.Clamp01((lastPwm[Profile.outputs[i] - 1] - Profile.pwmMin) / (float)(Profile.pwmMax - Profile.pwmMin)) : 0;
+                duty[i] = live && ArmRequested ? Mathf.Clamp01((lastPwm[Profile.outputs[i] - 1] - Profile.pwmMin) / (Profile.pwmMax - Profile.pwmMin)) : 0;
             drone.FirmwareActuatorsEnabled = live && ArmRequested;
             drone.Command = send;
             if (live) drone.Advance(dt);

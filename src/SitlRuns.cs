@@ -128,7 +128,7 @@ namespace CalroNia
             string overridePath = Environment.GetEnvironmentVariable("CALRONIA_PYTHON");
             bool windows = Application.platform == RuntimePlatform.WindowsPlayer ||
                            Application.platform == RuntimePlatform.WindowsEditor;
-            string root = windows ? "python.exe" : "python3";
+            string executable = windows ? "python.exe" : "python3";
             string[] paths = (Environment.GetEnvironmentVariable("PATH") ?? "")
                 .Split(Path.PathSeparator);
             string bundled = Path.Combine(supportRoot, "Tools", "Python",
@@ -136,7 +136,7 @@ namespace CalroNia
             string result = new[] { overridePath, bundled,
                         "/opt/homebrew/bin/python3", "/usr/local/bin/python3" }
                 .Concat(paths.Where(path => !string.IsNullOrWhiteSpace(path))
-                             .Select(path => Path.Combine(path, root)))
+                             .Select(path => Path.Combine(path, executable)))
                 .FirstOrDefault(path => !string.IsNullOrWhiteSpace(path) && File.Exists(path));
             if (result == null)
                 throw new FileNotFoundException(Loc.T("Для запуска SITL нужен установленный Python 3."));
