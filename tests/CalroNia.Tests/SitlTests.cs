@@ -1,4 +1,4 @@
-// SITL (job 18), behind the licence check of FirmwareSession.Connect/StartLocal: FirmwareLaunch
+// SITL, behind the licence check of FirmwareSession.Connect/StartLocal: FirmwareLaunch
 // with the bundled helper run.py and the stand-in firmware of stubs/Sitl, FirmwareWire against the
 // stand-in's packets, and the rules of the two links.
 using System;
